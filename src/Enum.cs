@@ -1,0 +1,1 @@
+using System.Runtime.InteropServices;namespace evleDor{public enum ServerType{eeCACHE,MsSQL,MySQL,PostgreSQL,Ftp}public enum Order{ASC = 1,DESC}}
