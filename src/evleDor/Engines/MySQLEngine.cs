@@ -553,7 +553,7 @@ namespace evleDor.Engines
         /// Returns (true, address) on success. Null data returns (false, 0) without touching the
         /// database.
         /// </summary>
-        public async Task<(bool status, long add)> InsertData(string app, string mem, string id, string index, long reference, DateTime date, string data)
+        public async Task<(bool, long)> InsertData(string app, string mem, string id, string index, long reference, DateTime date, string data)
         {
             // `create` and `edit` come from this process's UTC clock here, while later updates set
             // `edit` from the server's now(3).

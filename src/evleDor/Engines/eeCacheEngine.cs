@@ -1576,6 +1576,23 @@ public class eeCacheEngine : ISQLEngine
         return false;
     }
 
+    public async Task<string[]> MemoryList(string app)
+    {
+        app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+        try
+        {
+            CheckCache(app, "");
+
+            return eeCACHE.cache[app].Select(c => c.mem).ToArray();
+        }
+        catch (Exception e)
+        {
+            errors.Add(e.Message);
+        }
+
+        return Array.Empty<string>();
+    }
+
     #endregion
 
     #region << more >>

@@ -1,0 +1,45 @@
+using evleDor;
+
+namespace evleDor.Tests;
+
+/// <summary>
+/// Builds an Application the way a user does, for the servers that tests/services.sh starts. The
+/// addresses and credentials come from the same environment variables as that script's defaults.
+/// </summary>
+public static class Backends
+{
+    static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
+
+    static string User => Env("EVLEDOR_USER", "evledor");
+
+    static string Password => Env("EVLEDOR_PASSWORD", "evledor");
+
+    public static Config Config(ServerType type) => new Config
+    {
+        type = type,
+        server = type switch
+        {
+            ServerType.MySQL => "127.0.0.1:" + Env("EVLEDOR_MYSQL_PORT", "13306"),
+            ServerType.PostgreSQL => "127.0.0.1:" + Env("EVLEDOR_PG_PORT", "15432"),
+            ServerType.Ftp => "127.0.0.1:" + Env("EVLEDOR_FTP_PORT", "2121"),
+            _ => ""
+        },
+        username = User,
+        password = Password
+    };
+
+    /// <summary>
+    /// An Application on the backend; eeCACHE always gets its own eeCACHE, a SQL backend one only when cached.
+    /// </summary>
+    public static Application App(ServerType type, bool cached = false, int clusterSize = 100000)
+    {
+        var config = Config(type);
+        config.clusterSize = clusterSize;
+        return new Application(config, type == ServerType.eeCACHE || cached ? new eeCACHE() : null);
+    }
+
+    /// <summary>
+    /// An application name no other test or run uses, since every backend keeps its data.
+    /// </summary>
+    public static string NewName(string prefix = "t") => prefix + "_" + Guid.NewGuid().ToString("N")[..12];
+}
