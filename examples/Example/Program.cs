@@ -31,5 +31,5 @@ var second = await app.WriteData("example", "notes", "note", Payload($"{{\"title
 Print("write", first);
 Print("write", second);
 Print("read by address", await app.ReadData("example", "notes", first.area[0].address));
-Print("read by field title=second", await app.ReadData("example", "notes", "title", "second"));
+Print("read by field title=second", await app.ReadData("example", "notes", "title", "second", Order.DESC));
 Print("list by field run", await app.ReadAllData("example", "notes", "run", run));

@@ -816,10 +816,8 @@ namespace evleDor
                 {
                     try
                     {
-                        // Here the offset is page * entries. For example, page 2 with 50 entries
-                        // skips 100 rows. The other ReadAllData overloads pass page and entries
-                        // through unchanged.
-                        List<MemoryArea>? memArea = await engine.ReadAllMem(app, mem, order, deleted, page * entries, entries);
+                        // The engine skips page * entries rows: page 2 with 50 entries skips 100.
+                        List<MemoryArea>? memArea = await engine.ReadAllMem(app, mem, order, deleted, page, entries);
 
                         // READ ALL CLUSTERS
                         if (memArea != null && memArea.Count > 0 && memArea[0].data == "{}") // READ CLUSTERS
@@ -1483,10 +1481,10 @@ namespace evleDor
                     else
                     {
                         // In clustered mode the payload is updated in the cluster memory, using
-                        // the same formula as for writes. The address passed on is still the
-                        // anchor address.
+                        // the same formula as for writes, at the cluster's own row, numbered from 1
+                        // as the reads map it back.
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add, normalizedData);
+                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, normalizedData);
                     }
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
@@ -1543,7 +1541,7 @@ namespace evleDor
                         else
                         {
                             int cluster = Convert.ToInt32((memArea.address - 1) / config.clusterSize);
-                            memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", memArea.address, normalizedData);
+                            memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", memArea.address - cluster * config.clusterSize, normalizedData);
                         }
                         memory.errors = engine.GetErrors();
                         await engine.CloseConnection();
@@ -1593,14 +1591,13 @@ namespace evleDor
                     else
                     {
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add, field, value);
+                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, field, value);
                     }
                     if (memory.result)
                     {
-                        // The record is read back from the anchor memory by address to refresh the
-                        // cache. In clustered mode that row holds the "{}" placeholder, not the
-                        // updated payload.
-                        memArea = await engine.ReadMem(app, mem, add);
+                        // The record is read back by address to refresh the cache, through
+                        // ReadCluster so that a clustered record brings its payload.
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1648,11 +1645,11 @@ namespace evleDor
                     else
                     {
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add, field, value);
+                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, field, value);
                     }
                     if (memory.result)
                     {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1700,11 +1697,11 @@ namespace evleDor
                     else
                     {
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add, field, value);
+                        memory.result = await engine.UpdateData(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, field, value);
                     }
                     if (memory.result)
                     {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1758,11 +1755,11 @@ namespace evleDor
                     else
                     {
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.IncreaseDataValue(app, $"{mem}§c_{cluster}", add, field, value);
+                        memory.result = await engine.IncreaseDataValue(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, field, value);
                     }
                     if (memory.result)
                     {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1809,11 +1806,11 @@ namespace evleDor
                     else
                     {
                         int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
-                        memory.result = await engine.IncreaseDataValue(app, $"{mem}§c_{cluster}", add, field, value);
+                        memory.result = await engine.IncreaseDataValue(app, $"{mem}§c_{cluster}", add - cluster * config.clusterSize, field, value);
                     }
                     if (memory.result)
                     {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1858,7 +1855,7 @@ namespace evleDor
                     // memory.
                     memory.result = await engine.UpdateID(app, mem, add, id);
                     if (memory.result) {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1902,7 +1899,7 @@ namespace evleDor
                     memory.result = await engine.UpdateIndex(app, mem, add, index);
                     if (memory.result)
                     {
-                        memArea = await engine.ReadMem(app, mem, add);
+                        memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
                     }
                     memory.errors = engine.GetErrors();
@@ -1944,30 +1941,17 @@ namespace evleDor
                 string normalizedData = NormalizeJSON(data);
                 if (engine != null)
                 {
-                    // Every record whose field equals value gets the same payload. The local area
-                    // below is never given an address, so the cache branch is reached only when
-                    // that address is positive.
+                    // Every record whose field equals value gets the same payload.
                     memory.result = await engine.UpdateAllData(app, mem, normalizedData, field, value);
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
                 memArea.data = normalizedData;
                 memory.area = new List<MemoryArea> { memArea };
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
-                { 
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    { 
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.UpdateAllData(app, mem, normalizedData, field, value);
-                    }
-                    else
-                    { 
-                        memory.result = true; 
-                    }
-                }
-                else 
-                { 
-                    memory.result = false; 
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
+                {
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.UpdateAllData(app, mem, normalizedData, field, value);
                 }
             }
             catch (Exception ex)
@@ -1991,21 +1975,12 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                // These checks look at memory.area, which this method never fills, so the result
-                // depends on that list as shown.
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                // The backend's result stands; with a cache, its copies follow the change.
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.DeleteData(app, mem);
-                    }
-                    else
-                    { 
-                        memory.result = true; 
-                    }
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.DeleteData(app, mem);
                 }
-                else { memory.result = false; }
             }
             catch (Exception ex)
             {
@@ -2028,16 +2003,11 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.DeleteData(app, mem, add);
-                    }
-                    else { memory.result = true; }
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.DeleteData(app, mem, add);
                 }
-                else { memory.result = false; }
             }
             catch (Exception ex)
             {
@@ -2060,21 +2030,10 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.RestoreData(app, mem);
-                    }
-                    else
-                    {
-                        memory.result = true;
-                    }
-                }
-                else
-                {
-                    memory.result = false;
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.RestoreData(app, mem);
                 }
             }
             catch (Exception ex)
@@ -2098,16 +2057,11 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.RestoreData(app, mem, add);
-                    }
-                    else { memory.result = true; }
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.RestoreData(app, mem, add);
                 }
-                else { memory.result = false; }
             }
             catch (Exception ex)
             {
@@ -2130,16 +2084,11 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.EraseData(app, mem);
-                    }
-                    else { memory.result = true; }
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.EraseData(app, mem);
                 }
-                else { memory.result = false; }
             }
             catch (Exception ex)
             {
@@ -2162,16 +2111,11 @@ namespace evleDor
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
-                if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && _eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
                 {
-                    if (_eeCache != null && _eeCache.cache != null && config.type != ServerType.eeCACHE)
-                    {
-                        eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
-                        memory.result = await cache.EraseData(app, mem, add);
-                    }
-                    else { memory.result = true; }
+                    eeCacheEngine cache = new eeCacheEngine(config, _eeCache);
+                    await cache.EraseData(app, mem, add);
                 }
-                else { memory.result = false; }
             }
             catch (Exception ex)
             {
@@ -2298,12 +2242,19 @@ namespace evleDor
                 if (ckindex >= 0)
                 {
                     // A record already cached under the same index is overwritten, and its
-                    // registration time is reset.
-                    _eeCache.cache[app][ckindex].datas[memArea.index] = new MemoryCache()
+                    // registration time is reset. One address has one cached entry: an entry
+                    // left under its old index is dropped and the address points at the new one.
+                    var datas = _eeCache.cache[app][ckindex].datas;
+                    foreach (var old in datas.Where(d => d.Value.memoryArea.address == memArea.address && d.Key != memArea.index).ToList())
+                    {
+                        datas.TryRemove(old.Key, out _);
+                    }
+                    datas[memArea.index] = new MemoryCache()
                     {
                         registration = DateTime.UtcNow,
                         memoryArea = memArea
                     };
+                    _eeCache.indexes[$"{app}:{mem}:{memArea.address}"] = memArea.index;
                 }
                 else
                 {

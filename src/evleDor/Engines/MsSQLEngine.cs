@@ -289,9 +289,9 @@ namespace evleDor.Engines
                         {
                             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder()
                             {
-                                DataSource = config.server,
-                                UserID = config.username,
-                                Password = config.password,
+                                DataSource = repl.server,
+                                UserID = repl.username,
+                                Password = repl.password,
                                 ConnectTimeout = 10,
                             };
 
@@ -669,7 +669,7 @@ namespace evleDor.Engines
             {
                 if (data != null)
                 {
-                    (bool, long) res = await WriteSQLReturningAddress($"INSERT INTO {GetAppMemNames(app, mem)} ([id],[index],[reference],[date],[create],[data],[edit],[deleted]) OUTPUT INSERTED.address VALUES (N'{id?.Replace(@"'", @"''")}','{index?.Replace(@"'", @"''")}',{reference},'{date.ToString("yyyy-MM-dd HH:mm:ss.fff")}','{now}',N'{data.Replace(@"'", @"''")}','{now}', 0)");
+                    (bool, long) res = await WriteSQLReturningAddress($"INSERT INTO {GetAppMemNames(app, mem)} ([id],[index],[reference],[date],[create],[data],[edit],[deleted]) OUTPUT INSERTED.address VALUES (N'{id?.Replace(@"'", @"''")}',N'{index?.Replace(@"'", @"''")}',{reference},'{date.ToString("yyyy-MM-dd HH:mm:ss.fff")}','{now}',N'{data.Replace(@"'", @"''")}','{now}', 0)");
 
                     if (res.Item1)
                     {
@@ -684,7 +684,7 @@ namespace evleDor.Engines
                     {
                         if (await CreateReferenceCol(app, mem))
                         {
-                            res = await WriteSQLReturningAddress($"INSERT INTO {GetAppMemNames(app, mem)} ([id],[index],[reference],[date],[create],[data],[edit],[deleted]) OUTPUT INSERTED.address VALUES (N'{id?.Replace(@"'", @"''")}','{index?.Replace(@"'", @"''")}',{reference},'{date.ToString("yyyy-MM-dd HH:mm:ss.fff")}','{now}',N'{data.Replace(@"'", @"''")}','{now}', 0)");
+                            res = await WriteSQLReturningAddress($"INSERT INTO {GetAppMemNames(app, mem)} ([id],[index],[reference],[date],[create],[data],[edit],[deleted]) OUTPUT INSERTED.address VALUES (N'{id?.Replace(@"'", @"''")}',N'{index?.Replace(@"'", @"''")}',{reference},'{date.ToString("yyyy-MM-dd HH:mm:ss.fff")}','{now}',N'{data.Replace(@"'", @"''")}','{now}', 0)");
 
                             if (res.Item1)
                             {
@@ -1176,7 +1176,7 @@ namespace evleDor.Engines
 
         public async Task<bool> UpdateData(string app, string mem, long add, string field, string value)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', '{value.Replace(@"'", @"''")}'), [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', N'{value.Replace(@"'", @"''")}'), [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> UpdateData(string app, string mem, long add, string field, decimal value)
@@ -1188,23 +1188,23 @@ namespace evleDor.Engines
         public async Task<bool> IncreaseDataValue(string app, string mem, long add, string field, int value)
         {
             // https://database.guide/mariadb-json_value-extracts-a-scalar-from-a-json-document/
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', FORMAT((CAST(JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') AS BIGINT) + {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}), 'g18')), [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', (CAST(JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') AS BIGINT) + {value.ToString(System.Globalization.CultureInfo.InvariantCulture)})), [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> IncreaseDataValue(string app, string mem, long add, string field, decimal value)
         {
             // https://database.guide/mariadb-json_value-extracts-a-scalar-from-a-json-document/
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', FORMAT((CAST(JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') AS DECIMAL(38,10)) + {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}), 'g18')), [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET data = JSON_MODIFY(data,'$.{field.Replace(@"'", @"''")}', (CAST(JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') AS DECIMAL(38,10)) + {value.ToString(System.Globalization.CultureInfo.InvariantCulture)})), [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> UpdateID(string app, string mem, long add, string id)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [id] = '{id.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [id] = N'{id.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> UpdateIndex(string app, string mem, long add, string index)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [index] = '{index.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [index] = N'{index.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> UpdateAllData(string app, string mem, string data, string field, string value)
@@ -1346,7 +1346,7 @@ namespace evleDor.Engines
             {
                 if (await WriteSQL(@"USE [" + EscapeIdentifier(appName) + "]"))
                 {
-                    using (SqlDataReader dR = await ReadSQL("SELECT t.NAME AS TableName, s.Name AS SchemaName, p.rows AS RowCounts, SUM(a.total_pages) * 8 * 1024 AS total_size FROM sys.tables t INNER JOIN sys.indexes i ON t.OBJECT_ID = i.object_id INNER JOIN sys.partitions p ON i.object_id = p.OBJECT_ID AND i.index_id = p.index_id INNER JOIN sys.allocation_units a ON p.partition_id = a.container_id LEFT OUTER JOIN sys.schemas s ON t.schema_id = s.schema_id WHERE t.NAME = '" + memName + "' GROUP BY t.Name, s.Name, p.Rows ORDER BY total_size DESC"))
+                    using (SqlDataReader dR = await ReadSQL("SELECT t.name AS TableName, s.name AS SchemaName, p.rows AS RowCounts, SUM(a.total_pages) * 8 * 1024 AS total_size FROM sys.tables t INNER JOIN sys.indexes i ON t.object_id = i.object_id INNER JOIN sys.partitions p ON i.object_id = p.object_id AND i.index_id = p.index_id INNER JOIN sys.allocation_units a ON p.partition_id = a.container_id LEFT OUTER JOIN sys.schemas s ON t.schema_id = s.schema_id WHERE t.name = '" + memName + "' GROUP BY t.name, s.name, p.rows ORDER BY total_size DESC"))
                     {
                         if (dR != null)
                         {
@@ -1383,6 +1383,39 @@ namespace evleDor.Engines
         public async Task<string[]> MemoryList(string app)
         {
             List<string> result = new List<string>();
+
+            // Sanitize
+            string appName = app.Trim().Replace(@"'", @"''").Replace(" ", "_").ToLower();
+
+            try
+            {
+                using (SqlDataReader dR = await ReadSQL($"SELECT [name] FROM [{EscapeIdentifier(appName)}].sys.tables ORDER BY [name]"))
+                {
+                    if (dR != null)
+                    {
+                        try
+                        {
+                            while (dR.Read())
+                            {
+                                result.Add(GetString(dR, "name"));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            errors.Add(ex.Message);
+                        }
+
+                        if (!dR.IsClosed)
+                        {
+                            dR.Close();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                errors.Add(ex.Message);
+            }
 
             return result.ToArray();
         }
@@ -1587,7 +1620,7 @@ namespace evleDor.Engines
             {
                 try
                 {
-                    using (SqlCommand command = new SqlCommand("ALTER TABLE " + GetAppMemNames(app, mem) + " ADD [reference] [bigint] 0", conn))
+                    using (SqlCommand command = new SqlCommand("ALTER TABLE " + GetAppMemNames(app, mem) + " ADD [reference] [bigint] DEFAULT 0", conn))
                     {
                         await command.ExecuteNonQueryAsync();
 

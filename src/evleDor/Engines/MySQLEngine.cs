@@ -283,18 +283,18 @@ namespace evleDor.Engines
                 try
                 {
                     MySqlConnectionStringBuilder MyConnectionBuilder = new MySqlConnectionStringBuilder();
-                    if(config.server.Split(':').Length > 1)
+                    if(rep.server.Split(':').Length > 1)
                     {
-                        MyConnectionBuilder.Server = config.server.Split(':')[0];
-                        MyConnectionBuilder.Port = Convert.ToUInt32(config.server.Split(':')[1]);
+                        MyConnectionBuilder.Server = rep.server.Split(':')[0];
+                        MyConnectionBuilder.Port = Convert.ToUInt32(rep.server.Split(':')[1]);
                     }
                     else
                     {
-                        MyConnectionBuilder.Server = config.server;
+                        MyConnectionBuilder.Server = rep.server;
                     }
                     
-                    MyConnectionBuilder.UserID = config.username;
-                    MyConnectionBuilder.Password = config.password;
+                    MyConnectionBuilder.UserID = rep.username;
+                    MyConnectionBuilder.Password = rep.password;
                     MyConnectionBuilder.ConnectionTimeout = 10;
                     
                     // The current connection is closed before it is replaced. After this point
@@ -520,7 +520,7 @@ namespace evleDor.Engines
             string appName = name.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
             // Uses a binary collation, so names and text comparisons in this schema are case- and
             // accent-sensitive.
-            return await WriteSQL($"CREATE DATABASE {QuoteIdentifier(appName)} DEFAULT CHARACTER SET utf8mb4 COLLATE utf8mb4_bin DEFAULT ENCRYPTION='N';");
+            return await WriteSQL($"CREATE DATABASE {QuoteIdentifier(appName)} DEFAULT CHARACTER SET utf8mb4 COLLATE utf8mb4_bin;");
         }
 
         /// <summary>
@@ -740,7 +740,7 @@ namespace evleDor.Engines
                 if (order == Order.ASC)
                     qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted} ORDER BY address ASC LIMIT 1";
                 else
-                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value)) AND `deleted` = {deleted}";
+                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted})";
                 using (MySqlDataReader dR = await ReadSQL(qry, false, ("@path", "$." + field), ("@value", value)))
                 {
                     memArea = await GetMemoryArea(dR);
@@ -759,7 +759,7 @@ namespace evleDor.Engines
                 if(order == Order.ASC)
                     qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE (`reference` = {reference}) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted} ORDER BY `address` ASC LIMIT 1";
                 else
-                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (`reference` = {reference}) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value)) AND `deleted` = {deleted}";
+                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (`reference` = {reference}) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted})";
                 using (MySqlDataReader dR = await ReadSQL(qry, false, ("@path", "$." + field), ("@value", value)))
                 {
                     memArea = await GetMemoryArea(dR);
@@ -778,7 +778,7 @@ namespace evleDor.Engines
                 if (order == Order.ASC)
                     qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE (`id` = @id) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted} ORDER BY `address` ASC LIMIT 1";
                 else
-                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (`id` = @id) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value)) AND `deleted` = {deleted}";
+                    qry = $"SELECT * FROM {GetAppMemNames(app, mem)} WHERE `address` = (SELECT MAX(`address`) FROM {GetAppMemNames(app, mem)} WHERE (`id` = @id) AND (JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) = @value) AND `deleted` = {deleted})";
                 using (MySqlDataReader dR = await ReadSQL(qry, false, ("@id", id), ("@path", "$." + field), ("@value", value)))
                 {
                     memArea = await GetMemoryArea(dR);
@@ -974,12 +974,13 @@ namespace evleDor.Engines
         }
 
         /// <summary>
-        /// Adds `value` to a numeric JSON field. For example, stored 5 plus 3 gives 8. The cast to
-        /// UNSIGNED and the trailing + 0 make JSON_SET store a number rather than a string.
+        /// Adds `value` to a numeric JSON field. For example, stored 5 plus 3 gives 8, and 1 plus -5
+        /// gives -4. The cast to SIGNED and the trailing + 0 make JSON_SET store a number rather
+        /// than a string.
         /// </summary>
         public async Task<bool> IncreaseDataValue(string app, string mem, long add, string field, int value)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET `data` = JSON_SET(`data`,@path, TRIM(CAST((JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) + {value.ToString(CultureInfo.InvariantCulture)}) AS UNSIGNED)) + 0), `edit` = now(3) WHERE `address` = {add}", false, ("@path", "$." + field));
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET `data` = JSON_SET(`data`,@path, TRIM(CAST((JSON_UNQUOTE(JSON_EXTRACT(`data`, @path)) + {value.ToString(CultureInfo.InvariantCulture)}) AS SIGNED)) + 0), `edit` = now(3) WHERE `address` = {add}", false, ("@path", "$." + field));
         }
 
         /// <summary>
@@ -1130,6 +1131,20 @@ namespace evleDor.Engines
         public async Task<string[]> MemoryList(string app)
         {
             List<string> memNames = new List<string>();
+            string appName = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+            try
+            {
+                using (MySqlDataReader dR = await ReadSQL("SELECT table_name AS `name` FROM information_schema.TABLES WHERE table_schema = @appName ORDER BY table_name", false, ("@appName", appName)))
+                {
+                    if (dR is not null)
+                    {
+                        try { while (await dR.ReadAsync()) { memNames.Add(GetString(dR, "name")); } }
+                        catch (Exception ex) { errors.Add(ex.Message); }
+                        if (!dR.IsClosed) { await dR.CloseAsync(); }
+                    }
+                }
+            }
+            catch (Exception ex) { errors.Add(ex.Message); }
             return memNames.ToArray();
         }
 
@@ -1206,8 +1221,23 @@ namespace evleDor.Engines
             return id;
         }
 
+        /// <summary>
+        /// Adds a generated column `v_{index}` holding the JSON field, and an index on it.
+        /// </summary>
         public async Task<bool> CreateIndex(string app, string mem, string index)
         {
+            string memName = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+            try
+            {
+                if (!string.IsNullOrEmpty(index))
+                {
+                    if (await WriteSQL($"ALTER TABLE {GetAppMemNames(app, mem)} ADD COLUMN {QuoteIdentifier("v_" + index)} VARCHAR(255) AS (JSON_UNQUOTE(JSON_EXTRACT(`data`, '$.{EscapeValue(index)}'))) VIRTUAL"))
+                    {
+                        return await WriteSQL($"CREATE INDEX {QuoteIdentifier("v_" + index + "_index_" + memName)} ON {GetAppMemNames(app, mem)} ({QuoteIdentifier("v_" + index)})");
+                    }
+                }
+            }
+            catch (Exception ex) { errors.Add(ex.Message); }
             return false;
         }
 

@@ -1315,7 +1315,9 @@ namespace evleDor.Engines
         }
         public async Task<bool> CreateIndex(string app, string mem, string index)
         {
-            return false;
+            string memName = mem.Trim().Replace("'", "''").Replace(" ", "_").Replace("\"", "").ToLower();
+            if (String.IsNullOrEmpty(index)) { return false; }
+            return await WriteSQL(GetAppName(app), $"CREATE INDEX IF NOT EXISTS \"v_{index.Replace("\"", "")}_index_{memName}\" ON {memory(mem)} (({jsonQuery(index)}));");
         }
         async Task<bool> CreateIndexCol(string app, string mem)
         {

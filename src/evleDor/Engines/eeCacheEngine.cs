@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -91,9 +92,8 @@ public class eeCacheEngine : ISQLEngine
     #region << data >>
 
     /// <summary>
-    /// Stores one record and returns (stored, address). The address is read back afterwards instead
-    /// of being taken from the record, because the record is passed with address 0 and
-    /// AddMemoryArea sets the real value.
+    /// Stores one record and returns (stored, address). The record is passed with address 0 and
+    /// AddMemoryArea sets the real value on it; a failed insert returns (false, 0).
     /// </summary>
     public async Task<(bool, long)> InsertData(string app, string mem, string id, string index, long reference,
         DateTime date, string data)
@@ -112,10 +112,7 @@ public class eeCacheEngine : ISQLEngine
                 return (false, 0);
             }
 
-            // The app and mem passed here are not normalised, while GetLastInsertID below
-            // normalises its own copies. Mixed-case or spaced names can therefore be stored under
-            // one key and read back under another.
-            var res = eeCACHE.AddMemoryArea(app, mem, new()
+            var area = new MemoryArea
             {
                 address = 0,
                 id = id,
@@ -126,14 +123,11 @@ public class eeCacheEngine : ISQLEngine
                 create = DateTime.UtcNow,
                 modify = DateTime.UtcNow,
                 deleted = false
-            });
+            };
 
-            // The address comes from the last entry enumerated from datas, not from this insert.
-            // With concurrent inserts, or a datas that does not keep insertion order, it may
-            // belong to a different record.
-            var addr = await GetLastInsertID(app, mem);
+            var res = eeCACHE.AddMemoryArea(app, mem, area);
 
-            return (res, addr);
+            return (res, res ? area.address : 0);
         }
         catch (Exception e)
         {
@@ -480,7 +474,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -489,7 +483,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -519,7 +513,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.reference == reference
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -529,7 +523,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.reference == reference
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -558,7 +552,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.id == id
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -568,7 +562,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.id == id
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field].ToString() == value)
+                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -584,8 +578,8 @@ public class eeCacheEngine : ISQLEngine
 
 
     /// <summary>
-    /// Pages are 1-based, so page 2 with 10 entries skips 10 and takes 10. An entries value of 0 or
-    /// less returns every match and ignores page.
+    /// Records are ordered by address in the given order, then paged from 0: page 2 with 10 entries
+    /// skips 20 and takes 10. An entries value of 0 or less returns every match and ignores page.
     /// </summary>
     public async Task<List<MemoryArea>> ReadAllMem(string app, string mem, Order order, bool deleted, int page,
         int entries)
@@ -603,26 +597,18 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted)
                         .ToList();
-                }
-
-                // Reversal happens after paging, so DESC returns the same page in the opposite
-                // order, not the last page. For example, page 1 DESC of 25 records gives addresses
-                // 10 down to 1.
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -650,25 +636,20 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -696,25 +677,20 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.id == id)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.id == id)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -742,27 +718,22 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference
                                     && m.id == id)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference
                                     && m.id == id)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -788,23 +759,18 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field].ToString() == value)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field].ToString() == value)
+                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field]?.ToString() == value)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -832,22 +798,18 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field].ToString() == value)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field].ToString() == value)
+                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field]?.ToString() == value)
                         .ToList();
-                }
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -879,27 +841,22 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.date >= s
                                     && m.date <= e)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.date >= s
                                     && m.date <= e)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -927,29 +884,24 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference
                                     && m.date >= s
                                     && m.date <= e)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.reference == reference
                                     && m.date >= s
                                     && m.date <= e)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -978,29 +930,24 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.id == id
                                     && m.date >= s
                                     && m.date <= e)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
                                     && m.id == id
                                     && m.date >= s
                                     && m.date <= e)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -1027,29 +974,24 @@ public class eeCacheEngine : ISQLEngine
                 if (entries > 0)
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
-                                    && JsonNode.Parse(m.data)[field].ToString() == value
+                                    && JsonNode.Parse(m.data)[field]?.ToString() == value
                                     && m.date >= s
                                     && m.date <= e)
-                        .Skip((page - 1) * entries).Take(entries).ToList();
+                        .Skip(page * entries).Take(entries).ToList();
                 }
                 else
                 {
                     temp = eeCACHE.cache[app][index].datas
-                        .OrderBy(d => d.Value.memoryArea.address)
+                        .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
-                                    && JsonNode.Parse(m.data)[field].ToString() == value
+                                    && JsonNode.Parse(m.data)[field]?.ToString() == value
                                     && m.date >= s
                                     && m.date <= e)
                         .ToList();
-                }
-
-                if (order == Order.DESC)
-                {
-                    temp.Reverse();
                 }
             }
         }
@@ -1083,6 +1025,7 @@ public class eeCacheEngine : ISQLEngine
                     {
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = data;
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1125,6 +1068,7 @@ public class eeCacheEngine : ISQLEngine
                         tempRow[field] = value;
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1159,6 +1103,7 @@ public class eeCacheEngine : ISQLEngine
                         tempRow[field] = value;
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1193,6 +1138,7 @@ public class eeCacheEngine : ISQLEngine
                         tempRow[field] = value;
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1234,6 +1180,7 @@ public class eeCacheEngine : ISQLEngine
                         tempRow[field] = newV;
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1269,6 +1216,7 @@ public class eeCacheEngine : ISQLEngine
                         tempRow[field] = newV;
                         eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1303,6 +1251,7 @@ public class eeCacheEngine : ISQLEngine
                     {
                         eeCACHE.cache[app][index].datas[key].memoryArea.id = id;
                         eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                         return true;
                     }
                 }
@@ -1319,9 +1268,8 @@ public class eeCacheEngine : ISQLEngine
     }
 
     /// <summary>
-    /// Points the address entry in indexes at an existing datas key and stamps that record with the
-    /// new index. The datas key must already exist, because the record is not moved between keys.
-    /// The record previously found at the address keeps its own index value.
+    /// Moves the record at the address from its old index to the new one, in datas and in indexes.
+    /// An index already used in the area is refused.
     /// </summary>
     public async Task<bool> UpdateIndex(string app, string mem, long add, string index)
     {
@@ -1332,11 +1280,15 @@ public class eeCacheEngine : ISQLEngine
             var cachIndex = CheckCache(app, mem);
             if (cachIndex >= 0)
             {
-                if (eeCACHE.indexes.ContainsKey(app + ":" + mem + ":" + add) && eeCACHE.cache[app][cachIndex].datas.ContainsKey(index))
+                if (eeCACHE.indexes.TryGetValue(app + ":" + mem + ":" + add, out var key)
+                    && !eeCACHE.cache[app][cachIndex].datas.ContainsKey(index)
+                    && eeCACHE.cache[app][cachIndex].datas.TryRemove(key, out var record))
                 {
+                    record.memoryArea.index = index;
+                    record.memoryArea.modify = DateTime.UtcNow;
+                    eeCACHE.cache[app][cachIndex].datas[index] = record;
                     eeCACHE.indexes[app + ":" + mem + ":" + add] = index;
-                    eeCACHE.cache[app][cachIndex].datas[index].memoryArea.index = index;
-                    eeCACHE.cache[app][cachIndex].datas[index].memoryArea.modify = DateTime.UtcNow;
+                    eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                     return true;
                 }
 
@@ -1351,11 +1303,33 @@ public class eeCacheEngine : ISQLEngine
         return false;
     }
 
+    /// <summary>
+    /// Replaces the data of every record whose top-level field equals value.
+    /// </summary>
     public async Task<bool> UpdateAllData(string app, string mem, string data, string field, string value)
     {
-        List<MemoryArea> temp = new();
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+        try
+        {
+            var index = CheckCache(app, mem);
+
+            if (index >= 0)
+            {
+                foreach (var m in eeCACHE.cache[app][index].datas.Values.Where(d => JsonNode.Parse(d.memoryArea.data)[field]?.ToString() == value))
+                {
+                    m.memoryArea.data = data;
+                    m.memoryArea.modify = DateTime.UtcNow;
+                }
+
+                eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
+                return true;
+            }
+        }
+        catch (Exception e)
+        {
+            errors.Add(e.Message);
+        }
 
         return false;
     }
@@ -1365,7 +1339,7 @@ public class eeCacheEngine : ISQLEngine
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
-        return false;
+        return SetDeleted(app, mem, null, true);
     }
 
     public async Task<bool> DeleteData(string app, string mem, long add)
@@ -1373,7 +1347,7 @@ public class eeCacheEngine : ISQLEngine
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
-        return false;
+        return SetDeleted(app, mem, add, true);
     }
 
     public async Task<bool> DeleteData(string app, string mem, string field, string value)
@@ -1390,7 +1364,7 @@ public class eeCacheEngine : ISQLEngine
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
-        return false;
+        return SetDeleted(app, mem, null, false);
     }
 
     public async Task<bool> RestoreData(string app, string mem, long add)
@@ -1398,7 +1372,7 @@ public class eeCacheEngine : ISQLEngine
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
-        return false;
+        return SetDeleted(app, mem, add, false);
     }
 
     /// <summary>
@@ -1416,17 +1390,11 @@ public class eeCacheEngine : ISQLEngine
             {
                 foreach (var m in eeCACHE.cache[app][index].datas)
                 {
-                    // The removal uses the record index, but entries in indexes are keyed
-                    // "app:mem:address". A record whose index is not shaped that way leaves its
-                    // address entry in place.
-                    if (eeCACHE.indexes.ContainsKey(m.Value.memoryArea.index))
-                    {
-                        eeCACHE.indexes.TryRemove(m.Value.memoryArea.index, out var v);
-                    }
+                    eeCACHE.indexes.TryRemove(app + ":" + mem + ":" + m.Value.memoryArea.address, out var v);
                 }
 
                 eeCACHE.cache[app][index].datas.Clear();
-
+                eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
 
                 return true;
             }
@@ -1444,6 +1412,21 @@ public class eeCacheEngine : ISQLEngine
     {
         app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+        try
+        {
+            var index = CheckCache(app, mem);
+
+            if (index >= 0 && eeCACHE.indexes.TryRemove(app + ":" + mem + ":" + add, out var key))
+            {
+                eeCACHE.cache[app][index].datas.TryRemove(key, out var v);
+                eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
+                return true;
+            }
+        }
+        catch (Exception e)
+        {
+            errors.Add(e.Message);
+        }
 
         return false;
     }
@@ -1507,9 +1490,7 @@ public class eeCacheEngine : ISQLEngine
     }
 
     /// <summary>
-    /// Returns the address of the last entry enumerated from datas, not a byte size. On an empty
-    /// area LastOrDefault has a null Value, the access throws, and after logging the method returns
-    /// 0.
+    /// Returns the size in bytes of the area: the UTF-8 length of its records' data.
     /// </summary>
     public async Task<long> GetMemSize(string app, string mem)
     {
@@ -1521,7 +1502,7 @@ public class eeCacheEngine : ISQLEngine
 
             if (index >= 0)
             {
-                return eeCACHE.cache[app][index].datas.LastOrDefault().Value.memoryArea.address;
+                return eeCACHE.cache[app][index].datas.Sum(d => (long)Encoding.UTF8.GetByteCount(d.Value.memoryArea.data));
             }
 
         }
@@ -1546,8 +1527,7 @@ public class eeCacheEngine : ISQLEngine
     }
 
     /// <summary>
-    /// Returns the address of the last enumerated entry, which InsertData relies on as the new
-    /// record's address. An empty area ends as 0 through the catch, as in GetMemSize.
+    /// Returns the highest address in the area. An empty area ends as 0 through the catch.
     /// </summary>
     public async Task<long> GetLastInsertID(string app, string mem)
     {
@@ -1559,7 +1539,7 @@ public class eeCacheEngine : ISQLEngine
 
             if (index >= 0)
             {
-                return eeCACHE.cache[app][index].datas.LastOrDefault().Value.memoryArea.address;
+                return eeCACHE.cache[app][index].datas.Max(d => d.Value.memoryArea.address);
             }
 
         }
@@ -1598,18 +1578,45 @@ public class eeCacheEngine : ISQLEngine
     #region << more >>
 
     /// <summary>
-    /// Resolves the normalised app and mem to a position in cache[app], or -1 when the area is
+    /// Sets (delete) or clears (restore) the deleted flag and the delete date of the record at the
+    /// address, or of every record of the area when add is null. False when the area or the
+    /// address is unknown.
+    /// </summary>
+    private bool SetDeleted(string app, string mem, long? add, bool deleted)
+    {
+        try
+        {
+            var index = CheckCache(app, mem);
+
+            if (index >= 0)
+            {
+                var areas = eeCACHE.cache[app][index].datas.Values.Select(d => d.memoryArea).Where(m => add == null || m.address == add).ToList();
+
+                foreach (var m in areas)
+                {
+                    m.deleted = deleted;
+                    m.delete = deleted ? DateTime.UtcNow : new DateTime(1970, 1, 1);
+                }
+
+                eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
+                return add == null || areas.Count > 0;
+            }
+        }
+        catch (Exception e)
+        {
+            errors.Add(e.Message);
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Resolves the app and mem, already normalised by the caller, to a position in cache[app], or -1 when the area is
     /// unknown or eeCACHE is null. It calls SyncStoredCache before every lookup and creates an
     /// empty list for a new app, so even a read can add an entry to cache.
     /// </summary>
     private int CheckCache(string app, string mem)
     {
-        // The names are normalised here as well as in the callers. Applying the rule twice gives
-        // the same result except for quotes, where "'" becomes "''" the first time and "''''" the
-        // second.
-        app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
-        mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
-
         try
         {
             if (eeCACHE != null)
