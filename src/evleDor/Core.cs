@@ -1490,11 +1490,9 @@ namespace evleDor
                     await engine.CloseConnection();
                 }
                 memArea.data = normalizedData;
-                // The address is forced to the requested one so the cache check below accepts the
-                // record even when the read above found nothing.
-                memArea.address = add;
                 memory.area = new List<MemoryArea> { memArea };
-                if (memory != null && memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                // Only a change the backend made to a record the read above found is cached.
+                if (memory.result && memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
                 { 
                     try
                     {
@@ -1549,7 +1547,7 @@ namespace evleDor
                     memArea.data = normalizedData;
                     memory.area = new List<MemoryArea> { memArea };
                 }
-                if (memory != null && memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
+                if (memory.result && memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
                 {
                     try
                     {

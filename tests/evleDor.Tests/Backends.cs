@@ -1,4 +1,7 @@
+using System.Text;
+using System.Text.Json.Nodes;
 using evleDor;
+using Xunit;
 
 namespace evleDor.Tests;
 
@@ -42,4 +45,31 @@ public static class Backends
     /// An application name no other test or run uses, since every backend keeps its data.
     /// </summary>
     public static string NewName(string prefix = "t") => prefix + "_" + Guid.NewGuid().ToString("N")[..12];
+
+    /// <summary>
+    /// The backends the jobs run on here, by name; "+cache" hands an eeCACHE to a SQL backend.
+    /// </summary>
+    public static TheoryData<string> AllBackends => new() { "eeCACHE", "MySQL", "PostgreSQL", "Ftp", "MySQL+cache", "PostgreSQL+cache" };
+
+    /// <summary>
+    /// The backends that store JSON, so that JSON field jobs apply (Ftp stores Base64 bytes).
+    /// </summary>
+    public static TheoryData<string> JsonBackends => new() { "eeCACHE", "MySQL", "PostgreSQL", "MySQL+cache", "PostgreSQL+cache" };
+
+    public static TheoryData<string> SqlBackends => new() { "MySQL", "PostgreSQL", "MySQL+cache", "PostgreSQL+cache" };
+
+    public static ServerType Type(string backend) => Enum.Parse<ServerType>(backend.Split('+')[0]);
+
+    public static Application App(string backend, int clusterSize = 100000) => App(Type(backend), backend.EndsWith("+cache"), clusterSize);
+
+    /// <summary>
+    /// The payload for a JSON text: UTF-8 bytes for Ftp, the text itself elsewhere.
+    /// </summary>
+    public static object Payload(string backend, string json) => Type(backend) == ServerType.Ftp ? Encoding.UTF8.GetBytes(json) : json;
+
+    /// <summary>
+    /// The JSON of a record's data, decoded from Base64 for Ftp.
+    /// </summary>
+    public static JsonNode Json(string backend, MemoryArea area)
+        => JsonNode.Parse(Type(backend) == ServerType.Ftp ? Encoding.UTF8.GetString(Convert.FromBase64String(area.data)) : area.data)!;
 }

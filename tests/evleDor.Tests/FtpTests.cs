@@ -6,26 +6,18 @@ namespace evleDor.Tests;
 public class FtpTests
 {
     [Fact]
-    public async Task BytesAreWrittenListedDeletedAndListedAsMemories()
+    public async Task BytesReadBackAsTheirBase64()
     {
         var app = Backends.App(ServerType.Ftp);
         var name = Backends.NewName();
-        var first = new byte[] { 1, 2, 3, 250 };
+        var bytes = new byte[] { 0, 1, 2, 250, 255 };
 
-        var w1 = await app.WriteData(name, "blobs", first);
-        var w2 = await app.WriteData(name, "blobs", new byte[] { 9 });
-        Assert.True(w1.result, string.Join("; ", w1.errors));
-        Assert.Equal(new long[] { 1, 2 }, new[] { w1.area[0].address, w2.area[0].address });
+        var written = await app.WriteData(name, "blobs", bytes);
+        Assert.True(written.result, string.Join("; ", written.errors));
 
-        var read = await app.ReadData(name, "blobs", 1L);
+        var read = await app.ReadData(name, "blobs", written.area[0].address);
         Assert.True(read.result);
-        Assert.Equal(first, Convert.FromBase64String(read.area[0].data));
-
-        Assert.Equal(new long[] { 1, 2 }, (await app.ReadAllData(name, "blobs")).area.Select(a => a.address));
-
-        Assert.True((await app.DeleteData(name, "blobs", 2)).result);
-        Assert.Equal(1, (await app.ReadData(name, "blobs")).area[0].address);
-        Assert.Equal(new[] { "blobs" }, await app.MemoryList(name));
+        Assert.Equal(bytes, Convert.FromBase64String(read.area[0].data));
     }
 
     [Fact]
