@@ -25,11 +25,13 @@ void Print(string what, Memory memory)
     }
 }
 
+// One application a backend, since the eeCACHE files are kept by application name.
+var application = "example_" + type.ToString().ToLower();
 var run = Guid.NewGuid().ToString("N")[..8];
-var first = await app.WriteData("example", "notes", "note", Payload($"{{\"title\":\"first\",\"run\":\"{run}\"}}"));
-var second = await app.WriteData("example", "notes", "note", Payload($"{{\"title\":\"second\",\"run\":\"{run}\"}}"));
+var first = await app.WriteData(application, "notes", "note", Payload($"{{\"title\":\"first\",\"run\":\"{run}\"}}"));
+var second = await app.WriteData(application, "notes", "note", Payload($"{{\"title\":\"second\",\"run\":\"{run}\"}}"));
 Print("write", first);
 Print("write", second);
-Print("read by address", await app.ReadData("example", "notes", first.area[0].address));
-Print("read by field title=second", await app.ReadData("example", "notes", "title", "second", Order.DESC));
-Print("list by field run", await app.ReadAllData("example", "notes", "run", run));
+Print("read by address", await app.ReadData(application, "notes", first.area[0].address));
+Print("read by field title=second", await app.ReadData(application, "notes", "title", "second", Order.DESC));
+Print("list of the two newest", await app.ReadAllData(application, "notes", Order.DESC, false, 0, 2));

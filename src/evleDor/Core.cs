@@ -2232,6 +2232,9 @@ namespace evleDor
                 app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
                 mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
+                // The stored copies are read first, so a record another cache instance stored
+                // is replaced rather than added again.
+                _eeCache.SyncStoredCache(app, mem);
                 if (!_eeCache.cache.ContainsKey(app))
                 {
                     _eeCache.cache.TryAdd(app, new List<cacheMemory>());

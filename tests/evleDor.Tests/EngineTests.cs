@@ -54,6 +54,19 @@ public class EngineTests
     [Theory]
     [InlineData(ServerType.MySQL)]
     [InlineData(ServerType.PostgreSQL)]
+    public async Task ANewCacheOverStoredCopiesStillCachesReads(ServerType type)
+    {
+        var name = NewName();
+        Assert.True((await App(type, cached: true).WriteData(name, "m", "{\"n\":1}")).result);
+
+        var read = await App(type, cached: true).ReadData(name, "m", Order.ASC);
+        Assert.True(read.result, string.Join("; ", read.errors));
+        Assert.Equal(1, read.area[0].address);
+    }
+
+    [Theory]
+    [InlineData(ServerType.MySQL)]
+    [InlineData(ServerType.PostgreSQL)]
     public async Task CreateIndexOnAJsonFieldKeepsFieldReads(ServerType type)
     {
         var core = new Core(Config(type), null);
