@@ -2228,7 +2228,8 @@ namespace evleDor
                 }
                 // App and memory names are normalized the same way as cache keys: trimmed, quotes
                 // doubled, spaces turned into underscores, and lowercased. For example, "My App"
-                // becomes "my_app".
+                // becomes "my_app". AddMemoryArea normalizes the names itself, so it gets them as given.
+                var (givenApp, givenMem) = (app, mem);
                 app = app.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
                 mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
 
@@ -2259,7 +2260,7 @@ namespace evleDor
                 }
                 else
                 {
-                    if (!_eeCache.AddMemoryArea(app, mem, memArea)) { return (false, "Unable Add Memory Area"); }
+                    if (!_eeCache.AddMemoryArea(givenApp, givenMem, memArea)) { return (false, "Unable Add Memory Area"); }
                 }
                 // ClearCache runs after every insert, so the cache can prune entries while this
                 // record is still fresh.

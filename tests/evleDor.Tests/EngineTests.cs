@@ -64,6 +64,17 @@ public class EngineTests
         Assert.Equal(1, read.area[0].address);
     }
 
+    [Fact]
+    public async Task ACachedSqlBackendKeepsAnApplicationNamedWithAnApostrophe()
+    {
+        var app = App(ServerType.MySQL, cached: true);
+        var name = "o'q" + NewName();
+        Assert.True((await app.WriteData(name, "m", "{\"n\":1}")).result);
+
+        var read = await app.ReadData(name, "m", 1L);
+        Assert.True(read.result, string.Join("; ", read.errors));
+    }
+
     [Theory]
     [InlineData(ServerType.MySQL)]
     [InlineData(ServerType.PostgreSQL)]
