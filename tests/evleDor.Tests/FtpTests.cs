@@ -21,6 +21,20 @@ public class FtpTests
     }
 
     [Fact]
+    public async Task ClusterizedBytesReadBackFromTheirCluster()
+    {
+        var app = Backends.App(ServerType.Ftp, clusterSize: 2);
+        var name = Backends.NewName();
+        for (byte n = 1; n <= 3; n++)
+        {
+            Assert.True((await app.WriteData(name, "blobs", new[] { n }, clusterized: true)).result);
+        }
+
+        Assert.Equal(new byte[] { 3 }, Convert.FromBase64String((await app.ReadData(name, "blobs", 3L)).area[0].data));
+        Assert.Equal(new[] { "blobs", "blobs§c_0", "blobs§c_1" }, (await app.MemoryList(name)).OrderBy(m => m, StringComparer.Ordinal));
+    }
+
+    [Fact]
     public async Task RefusedLoginFailsWithTheError()
     {
         var config = Backends.Config(ServerType.Ftp);

@@ -58,7 +58,7 @@ public class JobTests
     }
 
     [Theory]
-    [MemberData(nameof(SqlBackends), MemberType = typeof(Backends))]
+    [MemberData(nameof(JsonBackends), MemberType = typeof(Backends))]
     public async Task ClusterizedRecordsReadAndUpdateAcrossClusters(string backend)
     {
         var app = App(backend, clusterSize: 2);
