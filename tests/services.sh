@@ -19,6 +19,7 @@ RUN="$DIR/run" # sockets and logs, writable by the mysql and postgres users
 mkdir -p "$RUN"
 chmod 755 "$DIR"
 chmod 1777 "$RUN"
+cd "$DIR" # the servers keep this folder as their working directory
 
 wait_for() { # name, command
     for _ in $(seq 1 60); do
