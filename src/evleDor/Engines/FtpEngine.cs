@@ -375,7 +375,7 @@ public class FtpEngine : ISQLEngine
 
     private async Task<bool> Save(string app, string mem, List<MemoryArea> areas)
     {
-        return await (await Connect()).UploadBytes(JsonSerializer.SerializeToUtf8Bytes(areas), MemPath(app, mem), FtpRemoteExists.Overwrite) == FtpStatus.Success;
+        return await (await Connect()).UploadBytes(JsonSerializer.SerializeToUtf8Bytes(areas), MemPath(app, mem), FtpRemoteExists.NoCheck) == FtpStatus.Success;
     }
 
     /// <summary>
