@@ -1471,7 +1471,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizeJSON(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (engine != null)
                 {
                     if (!clusterized || config.type == ServerType.eeCACHE)
@@ -1527,7 +1527,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizeJSON(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (memArea.address > 0)
                 {
                     if (engine != null)
@@ -1849,9 +1849,8 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    // The id and index updates act only on the named memory, never on a cluster
-                    // memory.
-                    memory.result = await engine.UpdateID(app, mem, add, id);
+                    // The id and index updates reach a clustered record's payload row as well.
+                    memory.result = await OnCluster(engine, app, mem, add, (m, a) => engine.UpdateID(app, m, a, id));
                     if (memory.result) {
                         memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
                         memory.area = new List<MemoryArea> { memArea };
@@ -1894,7 +1893,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.UpdateIndex(app, mem, add, index);
+                    memory.result = await OnCluster(engine, app, mem, add, (m, a) => engine.UpdateIndex(app, m, a, index));
                     if (memory.result)
                     {
                         memArea = await ReadCluster(engine, app, mem, await engine.ReadMem(app, mem, add));
@@ -1936,7 +1935,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizeJSON(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (engine != null)
                 {
                     // Every record whose field equals value gets the same payload.
@@ -1969,7 +1968,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.DeleteData(app, mem);
+                    memory.result = await OnClusters(engine, app, mem, m => engine.DeleteData(app, m));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -1997,7 +1996,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.DeleteData(app, mem, add);
+                    memory.result = await OnCluster(engine, app, mem, add, (m, a) => engine.DeleteData(app, m, a));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -2024,7 +2023,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.RestoreData(app, mem);
+                    memory.result = await OnClusters(engine, app, mem, m => engine.RestoreData(app, m));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -2051,7 +2050,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.RestoreData(app, mem, add);
+                    memory.result = await OnCluster(engine, app, mem, add, (m, a) => engine.RestoreData(app, m, a));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -2078,7 +2077,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.EraseData(app, mem);
+                    memory.result = await OnClusters(engine, app, mem, m => engine.EraseData(app, m));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -2105,7 +2104,7 @@ namespace evleDor
                 ISQLEngine engine = SetEngine(config);
                 if (engine != null)
                 {
-                    memory.result = await engine.EraseData(app, mem, add);
+                    memory.result = await OnCluster(engine, app, mem, add, (m, a) => engine.EraseData(app, m, a));
                     memory.errors = engine.GetErrors();
                     await engine.CloseConnection();
                 }
@@ -2311,6 +2310,36 @@ namespace evleDor
                 area.address = address;
             }
             return area;
+        }
+
+        /// <summary>
+        /// Runs an engine call on the record at add and, when that anchor row holds "{}", on its
+        /// cluster row too: "{mem}§c_{cluster}" at add - cluster * clusterSize, as in the
+        /// clustered updates. The anchor is read first, because an erase removes it.
+        /// </summary>
+        private async Task<bool> OnCluster(ISQLEngine engine, string app, string mem, long add, Func<string, long, Task<bool>> call)
+        {
+            bool clustered = config.type != ServerType.eeCACHE && (await engine.ReadMem(app, mem, add)).data == "{}";
+            if (!await call(mem, add)) { return false; }
+            if (!clustered) { return true; }
+            int cluster = Convert.ToInt32((add - 1) / config.clusterSize);
+            return await call($"{mem}§c_{cluster}", add - cluster * config.clusterSize);
+        }
+
+        /// <summary>
+        /// Runs an engine call on the whole memory and then on each of its cluster memories, which
+        /// the engine lists under the normalized name as "{mem}§c_N".
+        /// </summary>
+        private async Task<bool> OnClusters(ISQLEngine engine, string app, string mem, Func<string, Task<bool>> call)
+        {
+            if (!await call(mem)) { return false; }
+            string prefix = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower() + "§c_";
+            bool result = true;
+            foreach (string name in (await engine.MemoryList(app)).Where(n => n.StartsWith(prefix)))
+            {
+                result = await call(mem + "§c_" + name[prefix.Length..]) && result;
+            }
+            return result;
         }
     }
 }

@@ -56,6 +56,11 @@ public static class Backends
     /// </summary>
     public static TheoryData<string> JsonBackends => new() { "eeCACHE", "MySQL", "PostgreSQL", "MySQL+cache", "PostgreSQL+cache" };
 
+    /// <summary>
+    /// The backends that keep clustered records in cluster memories (eeCACHE stores them in place).
+    /// </summary>
+    public static TheoryData<string> ClusterBackends => new() { "MySQL", "PostgreSQL", "Ftp", "MySQL+cache", "PostgreSQL+cache" };
+
     public static TheoryData<string> SqlBackends => new() { "MySQL", "PostgreSQL", "MySQL+cache", "PostgreSQL+cache" };
 
     public static ServerType Type(string backend) => Enum.Parse<ServerType>(backend.Split('+')[0]);

@@ -78,6 +78,21 @@ public class EngineTests
     [Theory]
     [InlineData(ServerType.MySQL)]
     [InlineData(ServerType.PostgreSQL)]
+    public async Task AMemoryNamedWithAnApostropheKeepsItsRecords(ServerType type)
+    {
+        var app = App(type);
+        var name = NewName();
+        var written = await app.WriteData(name, "bob's notes", "{\"n\":1}");
+        Assert.True(written.result, string.Join("; ", written.errors));
+
+        var read = await app.ReadData(name, "bob's notes", 1L);
+        Assert.True(read.result, string.Join("; ", read.errors));
+        Assert.Equal(1, Json(type.ToString(), read.area[0])["n"]!.GetValue<int>());
+    }
+
+    [Theory]
+    [InlineData(ServerType.MySQL)]
+    [InlineData(ServerType.PostgreSQL)]
     public async Task CreateIndexOnAJsonFieldKeepsFieldReads(ServerType type)
     {
         var core = new Core(Config(type), null);

@@ -6,7 +6,7 @@ namespace evleDor.Tests;
 public class FtpTests
 {
     [Fact]
-    public async Task BytesReadBackAsTheirBase64()
+    public async Task WrittenAndUpdatedBytesReadBackAsTheirBase64()
     {
         var app = Backends.App(ServerType.Ftp);
         var name = Backends.NewName();
@@ -18,6 +18,10 @@ public class FtpTests
         var read = await app.ReadData(name, "blobs", written.area[0].address);
         Assert.True(read.result);
         Assert.Equal(bytes, Convert.FromBase64String(read.area[0].data));
+
+        var newBytes = new byte[] { 9, 8, 7 };
+        Assert.True((await app.UpdateData(name, "blobs", written.area[0].address, newBytes)).result);
+        Assert.Equal(newBytes, Convert.FromBase64String((await app.ReadData(name, "blobs", written.area[0].address)).area[0].data));
     }
 
     [Fact]

@@ -87,6 +87,42 @@ public class JobTests
     }
 
     [Theory]
+    [MemberData(nameof(ClusterBackends), MemberType = typeof(Backends))]
+    public async Task ClusterizedRecordsFollowIdIndexDeleteRestoreAndErase(string backend)
+    {
+        var app = App(backend, clusterSize: 2);
+        var name = NewName();
+        for (int n = 1; n <= 4; n++)
+        {
+            Assert.True((await app.WriteData(name, "m", "id" + n, "ix" + n, Payload(backend, $"{{\"n\":{n}}}"), clusterized: true)).result);
+        }
+
+        Assert.True((await app.UpdateIndex(name, "m", 2, "new2")).result);
+        var two = (await app.ReadData(name, "m", 2L)).area[0];
+        Assert.Equal(("id2", "new2", 2), (two.id, two.index, Json(backend, two)["n"]!.GetValue<int>()));
+        Assert.Equal(new long[] { 1, 2, 3, 4 }, Addresses(await app.ReadAllData(name, "m")));
+
+        Assert.True((await app.UpdateID(name, "m", 4, "newid4")).result);
+        var four = (await app.ReadData(name, "m", "newid4")).area[0];
+        Assert.Equal((4L, "newid4", "ix4"), (four.address, four.id, four.index));
+
+        Assert.True((await app.DeleteData(name, "m", 3)).result);
+        Assert.True((await app.ReadData(name, "m", 3L)).area[0].deleted);
+        Assert.Equal(new long[] { 3 }, Addresses(await app.ReadAllData(name, "m", Order.ASC, true)));
+        Assert.True((await app.DeleteData(name, "m")).result);
+        Assert.Equal(new long[] { 1, 2, 3, 4 }, Addresses(await app.ReadAllData(name, "m", Order.ASC, true)));
+        Assert.True((await app.RestoreData(name, "m")).result);
+        Assert.Equal(new long[] { 1, 2, 3, 4 }, Addresses(await app.ReadAllData(name, "m")));
+
+        Assert.True((await app.EraseData(name, "m", 4)).result);
+        Assert.True((await app.WriteData(name, "m", "id5", "ix4", Payload(backend, "{\"n\":5}"), clusterized: true)).result);
+        Assert.Equal(5, Json(backend, (await app.ReadIndexData(name, "m", "ix4")).area[0])["n"]!.GetValue<int>());
+        Assert.True((await app.EraseData(name, "m")).result);
+        Assert.True((await app.WriteData(name, "m", "id1", "ix1", Payload(backend, "{\"n\":6}"), clusterized: true)).result);
+        Assert.Equal(6, Json(backend, (await app.ReadIndexData(name, "m", "ix1")).area[0])["n"]!.GetValue<int>());
+    }
+
+    [Theory]
     [MemberData(nameof(AllBackends), MemberType = typeof(Backends))]
     public async Task ReadDataGivesNewestOrOldestAndDeletedOnRequest(string backend)
     {

@@ -530,10 +530,11 @@ namespace evleDor.Engines
         /// </summary>
         public async Task<bool> CreateMemory(string appName, string memName)
         {
-            // Normalizing here and again inside GetAppMemNames gives the same result, because the
-            // second pass finds nothing left to change.
+            // The table takes its name from GetAppMemNames, as in every other statement; the
+            // key names use the normalized name.
+            string table = GetAppMemNames(appName, memName);
             memName = memName.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
-            string query = $"CREATE TABLE {GetAppMemNames(appName, memName)} " +
+            string query = $"CREATE TABLE {table} " +
                 "(`address` bigint(20) unsigned NOT NULL AUTO_INCREMENT, " +
                 "`id` varchar(255) CHARACTER SET utf8mb4 COLLATE utf8mb4_bin NOT NULL, " +
                 "`index` varchar(255) CHARACTER SET utf8mb4 COLLATE utf8mb4_bin NOT NULL, " +

@@ -550,10 +550,11 @@ namespace evleDor.Engines
         public async Task<bool> CreateMemory(string appName, string memName)
         {
             appName = appName.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
+            string table = memory(memName);
             memName = memName.Trim().Replace("'", "''").Replace(" ", "_").Replace("\"", "").ToLower();
             conn = new NpgsqlConnection();
             return await WriteSQL(appName, 
-                "CREATE TABLE IF NOT EXISTS " + memory(memName) + " (address bigint NOT NULL GENERATED ALWAYS AS IDENTITY ( INCREMENT 1 START 1 MINVALUE 1 MAXVALUE 9223372036854775807 CACHE 1 )," +
+                "CREATE TABLE IF NOT EXISTS " + table + " (address bigint NOT NULL GENERATED ALWAYS AS IDENTITY ( INCREMENT 1 START 1 MINVALUE 1 MAXVALUE 9223372036854775807 CACHE 1 )," +
                 "id character varying(256) COLLATE pg_catalog.\"default\" NOT NULL," +
                 "index character varying(256) COLLATE pg_catalog.\"default\" NOT NULL," +
                 "reference bigint," +
@@ -565,12 +566,12 @@ namespace evleDor.Engines
                 "delete timestamp without time zone," +
                 "CONSTRAINT \"" + memName + "_pkey\" PRIMARY KEY(address))TABLESPACE pg_default;" +
 
-                $"ALTER TABLE IF EXISTS {memory(memName)} OWNER to \"{config.username}\";" +
+                $"ALTER TABLE IF EXISTS {table} OWNER to \"{config.username}\";" +
                 
-                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_data\" ON {memory(memName)} USING gin (data) TABLESPACE pg_default;" +
-                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_date\" ON {memory(memName)} USING btree (date ASC NULLS LAST) TABLESPACE pg_default;" +
-                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_id\" ON {memory(memName)} USING btree (id COLLATE pg_catalog.\"default\" ASC NULLS LAST) TABLESPACE pg_default;" +
-                $"CREATE UNIQUE INDEX IF NOT EXISTS \"idx_{memName}_index\" ON {memory(memName)} USING btree (index COLLATE pg_catalog.\"default\" ASC NULLS LAST) TABLESPACE pg_default;"
+                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_data\" ON {table} USING gin (data) TABLESPACE pg_default;" +
+                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_date\" ON {table} USING btree (date ASC NULLS LAST) TABLESPACE pg_default;" +
+                $"CREATE INDEX IF NOT EXISTS \"idx_{memName}_id\" ON {table} USING btree (id COLLATE pg_catalog.\"default\" ASC NULLS LAST) TABLESPACE pg_default;" +
+                $"CREATE UNIQUE INDEX IF NOT EXISTS \"idx_{memName}_index\" ON {table} USING btree (index COLLATE pg_catalog.\"default\" ASC NULLS LAST) TABLESPACE pg_default;"
                 );
         }
         public async Task<(bool, long)> InsertData(string app, string mem, string id, string index, long reference, DateTime date, string data)
