@@ -89,7 +89,23 @@ namespace evleDor
 
             try
             {
-                string normalizedData = NormalizePayload(data);
+                string normalizedData = "";
+                switch (config.type)
+                {
+                    case ServerType.eeCACHE:
+                    case ServerType.MsSQL:
+                    case ServerType.MySQL:
+                    case ServerType.PostgreSQL:
+                    default:
+                        // Every backend except FTP stores normalized JSON text. FTP expects a
+                        // byte[] payload and stores it as Base64, so any other object type fails
+                        // the cast and ends in the generic error.
+                        normalizedData = NormalizeJSON(data);
+                        break;
+                    case ServerType.Ftp:
+                        normalizedData = Convert.ToBase64String((byte[])data);
+                        break;
+                }
                 DateTime create = DateTime.UtcNow;
                 ISQLEngine? engine = SetEngine(config);
                 if (engine != null)
@@ -1455,7 +1471,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizePayload(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (engine != null)
                 {
                     if (!clusterized || config.type == ServerType.eeCACHE)
@@ -1511,7 +1527,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizePayload(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (memArea.address > 0)
                 {
                     if (engine != null)
@@ -1919,7 +1935,7 @@ namespace evleDor
             try
             {
                 ISQLEngine engine = SetEngine(config);
-                string normalizedData = NormalizePayload(data);
+                string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (engine != null)
                 {
                     // Every record whose field equals value gets the same payload.
@@ -2279,16 +2295,6 @@ namespace evleDor
                 }
             } catch { }
             return json;
-        }
-
-        /// <summary>
-        /// The payload as the backend stores it. Every backend except FTP stores normalized JSON
-        /// text. FTP expects a byte[] payload and stores it as Base64, so any other object type
-        /// fails the cast and ends in the caller's generic error.
-        /// </summary>
-        private string NormalizePayload(object data)
-        {
-            return config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
         }
 
         private async Task<MemoryArea> ReadCluster (ISQLEngine engine, string app, string mem, MemoryArea area)
