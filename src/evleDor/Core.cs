@@ -149,17 +149,19 @@ namespace evleDor
                             // 1000 in cluster 0.
                             int cluster = Convert.ToInt32((memArea.address - 1) / config.clusterSize);
                             // If the insert into the cluster fails, that cluster memory is created
-                            // and the insert is tried once more. The result of the retry is not
-                            // checked.
+                            // and the insert is tried once more. When the retry fails too, the
+                            // payload is not stored and the write fails with no address.
                             if (!(await engine.InsertData(app, $"{mem}§c_{cluster}", id, index, reference, date, normalizedData)).Item1)
                             {
+                                memory.result = false;
                                 if (await InitMemory(engine, app, $"{mem}§c_{cluster}"))
                                 {
-                                    await engine.InsertData(app, $"{mem}§c_{cluster}", id, index, reference, date, normalizedData);
+                                    (memory.result, _) = await engine.InsertData(app, $"{mem}§c_{cluster}", id, index, reference, date, normalizedData);
                                 }
+                                if (!memory.result) { memArea.address = 0; memory.errors = engine.GetErrors(); }
                             }
-                            await engine.CloseConnection();
                         }
+                        await engine.CloseConnection();
                     }
                     else
                     {
@@ -866,9 +868,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    // This line replaces the errors array with the engine's errors, so a "Core
-                    // Error" recorded just above does not survive.
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
@@ -931,7 +931,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) { memory.result = true; }
@@ -993,7 +993,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) 
@@ -1057,7 +1057,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
@@ -1125,7 +1125,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) 
@@ -1190,7 +1190,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0)
@@ -1255,7 +1255,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) 
@@ -1319,7 +1319,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) 
@@ -1384,7 +1384,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) { memory.result = true; }
@@ -1445,7 +1445,7 @@ namespace evleDor
                         // READ ALL CLUSTERS .END
                     }
                     catch (Exception ee) { memory.errors = memory.errors.Concat(new string[] { "Core Error: " + ee.Message }).ToArray(); }
-                    memory.errors = engine.GetErrors();
+                    memory.errors = memory.errors.Concat(engine.GetErrors()).ToArray();
                     await engine.CloseConnection();
                 }
                 if (memory.area != null && memory.area.Count > 0 && memory.area[0].address > 0) { memory.result = true; }
@@ -1465,11 +1465,11 @@ namespace evleDor
         {
             DateTime dt = DateTime.UtcNow;
             Memory memory = new Memory() { name = mem };
-            // The current record is read first so its metadata (id, index, dates) carries into the
-            // cached copy. A result with an empty area list throws here, outside the try.
-            MemoryArea memArea = (await ReadData(app, mem, add)).area[0];
             try
             {
+                // The current record is read first so its metadata (id, index, dates) carries into
+                // the cached copy. A result with an empty area list ends in the generic error.
+                MemoryArea memArea = (await ReadData(app, mem, add)).area[0];
                 ISQLEngine engine = SetEngine(config);
                 string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (engine != null)
@@ -1523,9 +1523,9 @@ namespace evleDor
             Memory memory = new Memory() { name = mem };
             // Only non-deleted records are looked up. If no match is found, the address stays 0,
             // the update is skipped, and the result is false.
-            MemoryArea memArea = (await ReadData(app, mem, field, value, order, false)).area[0];
             try
             {
+                MemoryArea memArea = (await ReadData(app, mem, field, value, order, false)).area[0];
                 ISQLEngine engine = SetEngine(config);
                 string normalizedData = config.type == ServerType.Ftp ? Convert.ToBase64String((byte[])data) : NormalizeJSON(data);
                 if (memArea.address > 0)
@@ -2272,7 +2272,7 @@ namespace evleDor
         /// <summary>
         /// Turns the payload into JSON text. A string must parse as a JSON object. Other values are
         /// serialized, and anything that is neither an object nor an array is wrapped, so 5 becomes
-        /// {"data":5}. On any exception the result is an empty string.
+        /// {"data":5}. A payload that gives no JSON throws, so the caller fails with that error.
         /// </summary>
         private string NormalizeJSON(object? data)
         {
@@ -2293,7 +2293,7 @@ namespace evleDor
                         json = System.Text.Json.JsonSerializer.Serialize(new { data });
                     }
                 }
-            } catch { }
+            } catch (Exception e) { throw new ArgumentException("The data is not JSON: " + e.Message); }
             return json;
         }
 

@@ -91,6 +91,8 @@ namespace evleDor
 
         private readonly ConcurrentDictionary<string, FileStream> _locks = new ConcurrentDictionary<string, FileStream>();
 
+        private static readonly ConcurrentDictionary<string, object> _gates = new ConcurrentDictionary<string, object>();
+
         private readonly ConcurrentDictionary<string, MemoryMappedFile> _store = new ConcurrentDictionary<string, MemoryMappedFile>();
 
         private ConcurrentDictionary<string, List<cacheMemory>> _cache = new ConcurrentDictionary<string, List<cacheMemory>>();
@@ -108,6 +110,7 @@ namespace evleDor
 
         public bool AddMemoryArea(string app, string mem, MemoryArea memArea)
         {
+            FileStream? held = null;
             try
             {
                 if (string.IsNullOrEmpty(app) || string.IsNullOrEmpty(mem))
@@ -121,6 +124,10 @@ namespace evleDor
                 app = app.Trim().Replace($"'", $"''").Replace(" ", "_").ToLower();
 
                 mem = mem.Trim().Replace($"'", $"''").Replace(" ", "_").ToLower();
+
+                // The lock is held from the read of the stored copies to the write, so another
+                // thread or process cannot pick the same address in between.
+                held = AcquireLock(app);
 
                 SyncStoredCache(app, mem);
 
@@ -201,7 +208,16 @@ namespace evleDor
             }
             catch
             {
+                // A record that could not be added or stored leaves its address free.
+                indexes.TryRemove(new KeyValuePair<string, string>($"{app}:{mem}:{memArea.address}", memArea.index));
                 return false;
+            }
+            finally
+            {
+                if (held != null)
+                {
+                    ReleaseLock(app);
+                }
             }
         }
 
@@ -251,21 +267,32 @@ namespace evleDor
 
         public void SyncStoredCache(string app, string mem)
         {
-            var stored = ReadStoredCache(app);
-
-            if (stored.Count > 0)
+            var held = AcquireLock(app);
+            try
             {
-                // Whenever the file holds data, the shared file replaces this process's in-memory
-                // list for the app, so records added by other processes become visible before the
-                // next address is chosen.
-                cache[app] = stored;
+                var stored = ReadStoredCache(app);
 
-                foreach (var cachedMem in cache[app])
+                if (stored.Count > 0)
                 {
-                    foreach (var cachedArea in cachedMem.datas)
+                    // Whenever the file holds data, the shared file replaces this process's in-memory
+                    // list for the app, so records added by other processes become visible before the
+                    // next address is chosen.
+                    cache[app] = stored;
+
+                    foreach (var cachedMem in cache[app])
                     {
-                        indexes.TryAdd($"{app}:{cachedMem.mem}:{cachedArea.Value.memoryArea.address}", cachedArea.Key);
+                        foreach (var cachedArea in cachedMem.datas)
+                        {
+                            indexes.TryAdd($"{app}:{cachedMem.mem}:{cachedArea.Value.memoryArea.address}", cachedArea.Key);
+                        }
                     }
+                }
+            }
+            finally
+            {
+                if (held != null)
+                {
+                    ReleaseLock(app);
                 }
             }
         }
@@ -283,14 +310,14 @@ namespace evleDor
 
             var bytes = Encoding.UTF8.GetBytes(json);
 
-            // A payload larger than capacity is silently dropped, and the previously stored
-            // contents stay as they were.
+            // A payload larger than capacity is not written: the previously stored contents stay
+            // as they were, and the caller gets the error.
             if (bytes.Length > capacity)
             {
-                return;
+                throw new InvalidOperationException($"The cache of {app} is larger than its capacity of {capacity} bytes.");
             }
 
-            AcquireLock(app);
+            var held = AcquireLock(app);
 
             try
             {
@@ -305,7 +332,10 @@ namespace evleDor
             }
             finally
             {
-                ReleaseLock(app);
+                if (held != null)
+                {
+                    ReleaseLock(app);
+                }
             }
         }
 
@@ -343,10 +373,10 @@ namespace evleDor
             }
             catch (Exception ex)
             {
-                var message = ex.Message;
+                // A stored copy that cannot be read is not taken for an empty one, which the next
+                // write would put in its place.
+                throw new IOException($"The stored cache of {app} cannot be read: {ex.Message}", ex);
             }
-
-            return new List<cacheMemory>();
         }
 
         private MemoryMappedFile GetStoredMemory(string app)
@@ -363,8 +393,19 @@ namespace evleDor
             });
         }
 
+        /// <summary>
+        /// Takes the app's gate, shared by the threads of this process, and then the lock file,
+        /// shared with other processes. A thread that holds the gate already gets null, and the
+        /// call that took it releases it.
+        /// </summary>
         private FileStream AcquireLock(string app)
         {
+            var gate = _gates.GetOrAdd(app, _ => new object());
+            if (Monitor.IsEntered(gate))
+            {
+                return null;
+            }
+
             try
             {
                 var @lock = _locks.GetOrAdd(app, id =>
@@ -373,15 +414,31 @@ namespace evleDor
                         Path.Combine(basePath, id + ".cache.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 });
 
-                // Locking the first byte of a separate lock file serialises writers across
-                // processes; Lock throws if the region is already held, and that exception is
-                // swallowed, so the write then goes ahead without the lock.
-                @lock.Lock(0, 1);
+                Monitor.Enter(gate);
 
-                return @lock;
+                // Locking the first byte of a separate lock file serialises writers across
+                // processes; Lock throws while another process holds the region, and is tried
+                // again until that process lets it go.
+                while (true)
+                {
+                    try
+                    {
+                        @lock.Lock(0, 1);
+
+                        return @lock;
+                    }
+                    catch (IOException)
+                    {
+                        Thread.Sleep(1);
+                    }
+                }
             }
             catch
             {
+                if (Monitor.IsEntered(gate))
+                {
+                    Monitor.Exit(gate);
+                }
             }
 
             return null;
@@ -389,9 +446,16 @@ namespace evleDor
 
         private void ReleaseLock(string app)
         {
-            if (_locks.TryGetValue(app, out FileStream ? result))
+            try
             {
-                result!.Unlock(0, 1);
+                if (_locks.TryGetValue(app, out FileStream ? result))
+                {
+                    result!.Unlock(0, 1);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(_gates[app]);
             }
         }
     }

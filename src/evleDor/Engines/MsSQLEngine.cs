@@ -303,9 +303,10 @@ namespace evleDor.Engines
                             conn = new SqlConnection(builder.ConnectionString);
                             await conn.OpenAsync();
 
+                            // Closing the reader closes the replica, so later calls open the primary again.
                             using (SqlCommand command = new SqlCommand(query, conn))
                             {
-                                return await command.ExecuteReaderAsync();
+                                return await command.ExecuteReaderAsync(System.Data.CommandBehavior.CloseConnection);
                             }
                         }
                         catch (Exception ex)
@@ -313,6 +314,7 @@ namespace evleDor.Engines
                             errors.Add("ReadSQL Replica Exception: " + ex.Message);
                         }
                     }
+                    await CloseConnection();
                 }
             }
 
@@ -589,6 +591,7 @@ namespace evleDor.Engines
 
                 // https://docs.microsoft.com/pt-br/sql/t-sql/queries/set-compatibility-level-transact-sql?view=sql-server-ver15
                 res = await WriteSQL(@"CREATE DATABASE [" + dbName + "] COLLATE Latin1_General_100_CS_AS_KS_WS");
+                if (!res) { return false; }
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET COMPATIBILITY_LEVEL = 100");
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET ANSI_NULL_DEFAULT OFF ");
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET ANSI_NULLS OFF");
@@ -613,8 +616,8 @@ namespace evleDor.Engines
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET RECOVERY SIMPLE");
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET MULTI_USER");
                 res = await WriteSQL(@"ALTER DATABASE [" + dbName + "] SET PAGE_VERIFY CHECKSUM");
-                res = await WriteSQL(@"ALTER DATABASE SCOPED CONFIGURATION SET IDENTITY_CACHE=OFF");
                 res = await WriteSQL(@"USE [" + dbName + "]");
+                res = await WriteSQL(@"ALTER DATABASE SCOPED CONFIGURATION SET IDENTITY_CACHE=OFF");
                 res = await WriteSQL(@"IF NOT EXISTS (SELECT name FROM sys.filegroups WHERE is_default=1 AND name = N'PRIMARY') ALTER DATABASE [" + dbName + "] MODIFY FILEGROUP [PRIMARY] DEFAULT");
             }
             catch (Exception ex)
@@ -1159,7 +1162,7 @@ namespace evleDor.Engines
         // Update
         public async Task<bool> UpdateData(string app, string mem, long add, string data)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [data] = '{data.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [data] = N'{data.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE [address] = {add}");
         }
 
         public async Task<bool> UpdateData(string app, string mem, long add, string field, bool value)
@@ -1209,7 +1212,7 @@ namespace evleDor.Engines
 
         public async Task<bool> UpdateAllData(string app, string mem, string data, string field, string value)
         {
-            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [data] = '{data.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') = N'{value.Replace(@"'", @"''")}'");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [data] = N'{data.Replace(@"'", @"''")}', [edit] = SYSDATETIME() WHERE JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') = N'{value.Replace(@"'", @"''")}'");
         }
 
         // Delete
@@ -1225,7 +1228,7 @@ namespace evleDor.Engines
 
         public async Task<bool> DeleteData(string app, string mem, string field, string value)
         {
-            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE [data] LIKE '%\"{field.Replace(@"'", @"''")}\"%' AND (data LIKE '%\"{value.Replace(@"'", @"''")}\"%' OR [data] LIKE '%{value.Replace(@"'", @"''")}%')");
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET [deleted] = 1, [delete] = SYSDATETIME() WHERE JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') = N'{value.Replace(@"'", @"''")}'");
         }
 
         // Restore
@@ -1252,7 +1255,7 @@ namespace evleDor.Engines
 
         public async Task<bool> EraseData(string app, string mem, string field, string value)
         {
-            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE [data] LIKE '%\"{field.Replace(@"'", @"''")}\"%' AND (data LIKE '%\"{value.Replace(@"'", @"''")}\"%' OR [data] LIKE '%{value.Replace(@"'", @"''")}%')");
+            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE JSON_VALUE(data,'$.{field.Replace(@"'", @"''")}') = N'{value.Replace(@"'", @"''")}'");
         }
 
         // Database Specific
@@ -1586,7 +1589,7 @@ namespace evleDor.Engines
             {
                 try
                 {
-                    using (SqlCommand command = new SqlCommand("ALTER TABLE " + GetAppMemNames(app, mem) + " ADD [index] [nvarchar](255) NOT NULL", conn))
+                    using (SqlCommand command = new SqlCommand("ALTER TABLE " + GetAppMemNames(app, mem) + " ADD [index] [nvarchar](255) NOT NULL DEFAULT NEWID()", conn))
                     {
                         command.ExecuteNonQuery();
                     }
@@ -1603,6 +1606,10 @@ namespace evleDor.Engines
                     if (ex.Message.ToLower().Contains("database exists") || ex.Message.ToLower().Contains("already exists"))
                     {
                         return true;
+                    }
+                    else
+                    {
+                        errors.Add("Create Index Column Exception: " + ex.Message);
                     }
                 }
             }
@@ -1632,6 +1639,10 @@ namespace evleDor.Engines
                     if (ex.Message.ToLower().Contains("database exists") || ex.Message.ToLower().Contains("already exists"))
                     {
                         return true;
+                    }
+                    else
+                    {
+                        errors.Add("Create Reference Column Exception: " + ex.Message);
                     }
                 }
             }

@@ -297,8 +297,8 @@ namespace evleDor.Engines
                     MyConnectionBuilder.Password = rep.password;
                     MyConnectionBuilder.ConnectionTimeout = 10;
                     
-                    // The current connection is closed before it is replaced. After this point
-                    // `conn` refers to the new connection, so later calls keep using it.
+                    // The current connection is closed before it is replaced. Closing the reader
+                    // closes the replica, so later calls open the primary again.
                     if(conn?.State == System.Data.ConnectionState.Open)
                     {
                         await conn.CloseAsync();
@@ -310,7 +310,7 @@ namespace evleDor.Engines
                     using (var cmd = new MySqlCommand(query, conn))
                     {
                         AddParameters(cmd, parameters);
-                        return await cmd.ExecuteReaderAsync();
+                        return await cmd.ExecuteReaderAsync(System.Data.CommandBehavior.CloseConnection);
                     }
                 }
                 catch (Exception ex)
@@ -319,6 +319,7 @@ namespace evleDor.Engines
                 }
             }
 
+            await CloseConnection();
             return null;
         }
 
@@ -424,9 +425,8 @@ namespace evleDor.Engines
         }
 
         /// <summary>
-        /// Returns 1970-01-01 for NULL. It also returns that date when parsing the text form fails,
-        /// because TryParse writes the default into `value` before reporting failure. Parsing uses
-        /// the current culture.
+        /// Returns 1970-01-01 for NULL, and for a value that is not a date, which is recorded. The
+        /// value is taken as it is read, so its milliseconds stay.
         /// </summary>
         private DateTime GetDateTime(MySqlDataReader reader, string field)
         {
@@ -434,7 +434,7 @@ namespace evleDor.Engines
             try
             {
                 if (reader[field] != System.DBNull.Value)
-                    DateTime.TryParse(reader[field].ToString(), out value);
+                    value = Convert.ToDateTime(reader[field], CultureInfo.InvariantCulture);
             }
             catch (Exception ex) { errors.Add(ex.Message); }
             return value;
@@ -1029,7 +1029,7 @@ namespace evleDor.Engines
 
         public async Task<bool> DeleteData(string app, string mem, string field, string value)
         {
-            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE [data] LIKE @fieldPattern AND (data LIKE @valuePattern OR [data] LIKE '%{2}%')", false, ("@fieldPattern", "%\"" + field + "\"%"), ("@valuePattern", "%\"" + value + "\"%"));
+            return await WriteSQL($"UPDATE {GetAppMemNames(app, mem)} SET `deleted` = 1, `delete` = now(3) WHERE JSON_UNQUOTE(JSON_EXTRACT(data, @path)) = @value", false, ("@path", "$." + field), ("@value", value));
         }
 
         /// <summary>
@@ -1060,7 +1060,7 @@ namespace evleDor.Engines
 
         public async Task<bool> EraseData(string app, string mem, string field, string value)
         {
-            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE [data] LIKE @fieldPattern AND (data LIKE @valuePattern OR [data] LIKE '%{2}%')", false, ("@fieldPattern", "%\"" + field + "\"%"), ("@valuePattern", "%\"" + value + "\"%"));
+            return await WriteSQL($"DELETE FROM {GetAppMemNames(app, mem)} WHERE JSON_UNQUOTE(JSON_EXTRACT(data, @path)) = @value", false, ("@path", "$." + field), ("@value", value));
         }
 
         /// <summary>

@@ -92,6 +92,8 @@ namespace evleDor.Engines
         {
             try
             {
+                // An open connection to another application's database is closed and opened anew.
+                if (conn.State == System.Data.ConnectionState.Open && conn.Database != (String.IsNullOrEmpty(app) ? "postgres" : app)) { await conn.CloseAsync(); }
                 if(conn.State == System.Data.ConnectionState.Open)
                 {
                     return true;
@@ -292,9 +294,10 @@ namespace evleDor.Engines
                         if (conn?.State == System.Data.ConnectionState.Open) { await conn.CloseAsync(); }
                         conn = new NpgsqlConnection(sb.ConnectionString);
                         await conn.OpenAsync();
+                        // Closing the reader closes the replica, so later calls open the primary again.
                         using (NpgsqlCommand cmd = new NpgsqlCommand(query, conn))
                         {
-                            return await cmd.ExecuteReaderAsync();
+                            return await cmd.ExecuteReaderAsync(System.Data.CommandBehavior.CloseConnection);
                         }
 
                     }
@@ -303,6 +306,7 @@ namespace evleDor.Engines
                         errors.Add("ReadSQL Replica Exception: " + exp.Message);
                     }
                 }
+                await CloseConnection();
 
             }
             return null;
@@ -552,7 +556,7 @@ namespace evleDor.Engines
             appName = appName.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
             string table = memory(memName);
             memName = memName.Trim().Replace("'", "''").Replace(" ", "_").Replace("\"", "").ToLower();
-            conn = new NpgsqlConnection();
+            await CloseConnection();
             return await WriteSQL(appName, 
                 "CREATE TABLE IF NOT EXISTS " + table + " (address bigint NOT NULL GENERATED ALWAYS AS IDENTITY ( INCREMENT 1 START 1 MINVALUE 1 MAXVALUE 9223372036854775807 CACHE 1 )," +
                 "id character varying(256) COLLATE pg_catalog.\"default\" NOT NULL," +
@@ -1030,7 +1034,7 @@ namespace evleDor.Engines
         }
         public async Task<bool> DeleteData(string app, string mem, string field, string value)
         {
-            return await WriteSQL(GetAppName(app), $"DELETE FROM {memory(mem)} WHERE [data] LIKE '%\"{JsonB(field)}\"%' AND (data LIKE '%\"{JsonB(value)}\"%' OR [data] LIKE '%{JsonB(value)}%')");
+            return await WriteSQL(GetAppName(app), $"UPDATE {memory(mem)} SET \"deleted\" = true, \"delete\" = now() WHERE {jsonQuery(field,value)}");
         }
         public async Task<bool> RestoreData(string app, string mem)
         {
@@ -1050,7 +1054,7 @@ namespace evleDor.Engines
         }
         public async Task<bool> EraseData(string app, string mem, string field, string value)
         {
-            return await WriteSQL(GetAppName(app), $"DELETE FROM {memory(mem)} WHERE [data] LIKE '%\"{JsonB(field)}\"%' AND (data LIKE '%\"{JsonB(value)}\"%' OR [data] LIKE '%{JsonB(value)}%')");
+            return await WriteSQL(GetAppName(app), $"DELETE FROM {memory(mem)} WHERE {jsonQuery(field,value)}");
         }
         public async Task<long> GetMemCount(string app, string mem)
         {

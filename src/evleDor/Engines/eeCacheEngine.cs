@@ -456,8 +456,8 @@ public class eeCacheEngine : ISQLEngine
     }
 
     /// <summary>
-    /// Matches on a top-level field of the JSON payload compared as text. The payload is parsed
-    /// again for every record on every call.
+    /// Matches on a top-level field of the JSON payload compared as text; a payload that is not a
+    /// JSON object has no fields. The payload is parsed again for every record on every call.
     /// </summary>
     public async Task<MemoryArea> ReadMem(string app, string mem, string field, string value, Order order, bool deleted)
     {
@@ -474,7 +474,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -483,7 +483,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -513,7 +513,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.reference == reference
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -523,7 +523,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.reference == reference
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -552,7 +552,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.id == id
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .FirstOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -562,7 +562,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => d.Value.memoryArea.address)
                         .Where(m => m.Value.memoryArea.deleted == deleted
                                     && m.Value.memoryArea.id == id
-                                    && JsonNode.Parse(m.Value.memoryArea.data)[field]?.ToString() == value)
+                                    && (JsonNode.Parse(m.Value.memoryArea.data) as JsonObject)?[field]?.ToString() == value)
                         .LastOrDefault()
                         .Value?.memoryArea ?? new MemoryArea();
                 }
@@ -761,7 +761,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Where(m => m.deleted == deleted && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value)
                         .Skip(page * entries).Take(entries).ToList();
                 }
                 else
@@ -769,7 +769,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Where(m => m.deleted == deleted && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value)
                         .ToList();
                 }
             }
@@ -800,7 +800,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Where(m => m.deleted == deleted && m.id == id && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value)
                         .Skip(page * entries).Take(entries).ToList();
                 }
                 else
@@ -808,7 +808,7 @@ public class eeCacheEngine : ISQLEngine
                     temp = eeCACHE.cache[app][index].datas
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
-                        .Where(m => m.deleted == deleted && m.id == id && JsonNode.Parse(m.data)[field]?.ToString() == value)
+                        .Where(m => m.deleted == deleted && m.id == id && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value)
                         .ToList();
                 }
             }
@@ -977,7 +977,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
-                                    && JsonNode.Parse(m.data)[field]?.ToString() == value
+                                    && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value
                                     && m.date >= s
                                     && m.date <= e)
                         .Skip(page * entries).Take(entries).ToList();
@@ -988,7 +988,7 @@ public class eeCacheEngine : ISQLEngine
                         .OrderBy(d => order == Order.DESC ? -d.Value.memoryArea.address : d.Value.memoryArea.address)
                         .Select(d => d.Value.memoryArea)
                         .Where(m => m.deleted == deleted
-                                    && JsonNode.Parse(m.data)[field]?.ToString() == value
+                                    && (JsonNode.Parse(m.data) as JsonObject)?[field]?.ToString() == value
                                     && m.date >= s
                                     && m.date <= e)
                         .ToList();
@@ -1163,6 +1163,8 @@ public class eeCacheEngine : ISQLEngine
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         try
         {
+            // One increment at a time reads, adds and stores, so none is lost.
+            Monitor.Enter(eeCACHE);
             var index = CheckCache(app, mem);
 
             if (index >= 0)
@@ -1190,6 +1192,13 @@ public class eeCacheEngine : ISQLEngine
         {
             errors.Add(e.Message);
         }
+        finally
+        {
+            if (Monitor.IsEntered(eeCACHE))
+            {
+                Monitor.Exit(eeCACHE);
+            }
+        }
 
         return false;
     }
@@ -1200,6 +1209,8 @@ public class eeCacheEngine : ISQLEngine
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         try
         {
+            // One increment at a time reads, adds and stores, so none is lost.
+            Monitor.Enter(eeCACHE);
             var index = CheckCache(app, mem);
 
             if (index >= 0)
@@ -1225,6 +1236,13 @@ public class eeCacheEngine : ISQLEngine
         catch (Exception e)
         {
             errors.Add(e.Message);
+        }
+        finally
+        {
+            if (Monitor.IsEntered(eeCACHE))
+            {
+                Monitor.Exit(eeCACHE);
+            }
         }
 
         return false;
@@ -1316,7 +1334,7 @@ public class eeCacheEngine : ISQLEngine
 
             if (index >= 0)
             {
-                foreach (var m in eeCACHE.cache[app][index].datas.Values.Where(d => JsonNode.Parse(d.memoryArea.data)[field]?.ToString() == value))
+                foreach (var m in eeCACHE.cache[app][index].datas.Values.Where(d => (JsonNode.Parse(d.memoryArea.data) as JsonObject)?[field]?.ToString() == value))
                 {
                     m.memoryArea.data = data;
                     m.memoryArea.modify = DateTime.UtcNow;
