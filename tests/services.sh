@@ -43,6 +43,8 @@ if ! mariadb-admin --socket="$RUN/mysql.sock" ping >/dev/null 2>&1; then
 fi
 for HOST in localhost %; do
     mariadb --socket="$RUN/mysql.sock" -uroot -e "CREATE USER IF NOT EXISTS '$USER_NAME'@'$HOST' IDENTIFIED BY '$PASSWORD'; GRANT ALL PRIVILEGES ON *.* TO '$USER_NAME'@'$HOST' WITH GRANT OPTION;"
+    # A replica user with no rights, for the tests of reads that fall back to a replica
+    mariadb --socket="$RUN/mysql.sock" -uroot -e "CREATE USER IF NOT EXISTS '${USER_NAME}_reader'@'$HOST' IDENTIFIED BY '$PASSWORD';"
 done
 
 # PostgreSQL 15
@@ -56,6 +58,8 @@ if ! $PG_BIN/pg_isready -h 127.0.0.1 -p "$PG_PORT" >/dev/null 2>&1; then
 fi
 su postgres -c "psql -h '$RUN' -p $PG_PORT -U postgres -tAc \"SELECT 1 FROM pg_roles WHERE rolname = '$USER_NAME'\"" | grep -q 1 ||
     su postgres -c "psql -h '$RUN' -p $PG_PORT -U postgres -qc \"CREATE ROLE \\\"$USER_NAME\\\" LOGIN SUPERUSER PASSWORD '$PASSWORD'\""
+su postgres -c "psql -h '$RUN' -p $PG_PORT -U postgres -tAc \"SELECT 1 FROM pg_roles WHERE rolname = '${USER_NAME}_reader'\"" | grep -q 1 ||
+    su postgres -c "psql -h '$RUN' -p $PG_PORT -U postgres -qc \"CREATE ROLE \\\"${USER_NAME}_reader\\\" LOGIN PASSWORD '$PASSWORD'\""
 
 # FTP
 if ! (exec 3<>/dev/tcp/127.0.0.1/$FTP_PORT) 2>/dev/null; then

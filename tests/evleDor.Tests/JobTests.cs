@@ -186,6 +186,7 @@ public class JobTests
         var app = App(backend);
         var name = await Fill(app, backend, 4);
         Assert.True((await app.WriteData(name, "m", "a", "ix5", "{\"other\":1}", 1)).result);
+        Assert.True((await app.WriteData(name, "m", "a", "ix6", new[] { 1 }, 1)).result);
 
         Assert.Equal(3, (await app.ReadData(name, "m", "tag", "t1", Order.DESC)).area[0].address);
         Assert.Equal(1, (await app.ReadData(name, "m", "tag", "t1", Order.ASC)).area[0].address);
@@ -235,6 +236,7 @@ public class JobTests
         var app = App(backend);
         var name = await Fill(app, backend, 5);
         Assert.True((await app.WriteData(name, "m", "a", "ix6", "{\"other\":1}", 1)).result);
+        Assert.True((await app.WriteData(name, "m", "a", "ix7", new[] { 1 }, 1)).result);
 
         Assert.Equal(new long[] { 1, 3, 5 }, Addresses(await app.ReadAllData(name, "m", "tag", "t1")));
         Assert.Equal(new long[] { 4, 2 }, Addresses(await app.ReadAllData(name, "m", "b", "tag", "t0", Order.DESC)));
@@ -274,6 +276,8 @@ public class JobTests
         Assert.True((await app.UpdateData(name, "m", 2, "{\"n\":20}")).result);
         Assert.Equal(20, Json(backend, (await app.ReadData(name, "m", 2L)).area[0])["n"]!.GetValue<int>());
         Assert.False((await app.UpdateData(name, "m", 99, "{\"n\":0}")).result);
+        Assert.False((await app.UpdateData(name, "m", 2, "plain text")).result);
+        Assert.Equal(20, Json(backend, (await app.ReadData(name, "m", 2L)).area[0])["n"]!.GetValue<int>());
 
         var byField = await app.UpdateData(name, "m", "tag", "t1", "{\"n\":30}");
         Assert.True(byField.result);
