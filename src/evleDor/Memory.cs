@@ -408,13 +408,13 @@ namespace evleDor
 
             try
             {
+                Monitor.Enter(gate);
+
                 var @lock = _locks.GetOrAdd(app, id =>
                 {
                     return new FileStream(
                         Path.Combine(basePath, id + ".cache.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 });
-
-                Monitor.Enter(gate);
 
                 // Locking the first byte of a separate lock file serialises writers across
                 // processes; Lock throws while another process holds the region, and is tried
