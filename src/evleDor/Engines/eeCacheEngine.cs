@@ -1163,26 +1163,28 @@ public class eeCacheEngine : ISQLEngine
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         try
         {
-            // One increment at a time reads, adds and stores, so none is lost.
+            // One increment at a time reads, adds and stores its own copy of the list, so none is
+            // lost when a read reloads the list in between.
             Monitor.Enter(eeCACHE);
             var index = CheckCache(app, mem);
+            var list = eeCACHE.cache[app];
 
             if (index >= 0)
             {
                 if (eeCACHE.indexes.ContainsKey(app + ":" + mem + ":" + add))
                 {
                     var key = eeCACHE.indexes[app + ":" + mem + ":" + add];
-                    if (eeCACHE.cache[app][index].datas.ContainsKey(key))
+                    if (list[index].datas.ContainsKey(key))
                     {
-                        var tempRow = JsonNode.Parse(eeCACHE.cache[app][index].datas[key].memoryArea.data);
+                        var tempRow = JsonNode.Parse(list[index].datas[key].memoryArea.data);
                         // The explicit cast throws if the field is missing, null or not
                         // convertible to int, and then the record is left unchanged. Adding past
                         // int range wraps silently, because the code is not in a checked context.
                         var newV = (int)tempRow[field] + value;
                         tempRow[field] = newV;
-                        eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
-                        eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
-                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
+                        list[index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
+                        list[index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, list);
                         return true;
                     }
                 }
@@ -1209,25 +1211,27 @@ public class eeCacheEngine : ISQLEngine
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         try
         {
-            // One increment at a time reads, adds and stores, so none is lost.
+            // One increment at a time reads, adds and stores its own copy of the list, so none is
+            // lost when a read reloads the list in between.
             Monitor.Enter(eeCACHE);
             var index = CheckCache(app, mem);
+            var list = eeCACHE.cache[app];
 
             if (index >= 0)
             {
                 if (eeCACHE.indexes.ContainsKey(app + ":" + mem + ":" + add))
                 {
                     var key = eeCACHE.indexes[app + ":" + mem + ":" + add];
-                    if (eeCACHE.cache[app][index].datas.ContainsKey(key))
+                    if (list[index].datas.ContainsKey(key))
                     {
-                        var tempRow = JsonNode.Parse(eeCACHE.cache[app][index].datas[key].memoryArea.data);
+                        var tempRow = JsonNode.Parse(list[index].datas[key].memoryArea.data);
                         // The decimal version gives exact sums such as 0.1 + 0.2 = 0.3. It throws
                         // on a missing or non-numeric field, and the record is left unchanged.
                         var newV = (decimal)tempRow[field] + value;
                         tempRow[field] = newV;
-                        eeCACHE.cache[app][index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
-                        eeCACHE.cache[app][index].datas[key].memoryArea.modify = DateTime.UtcNow;
-                        eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
+                        list[index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
+                        list[index].datas[key].memoryArea.modify = DateTime.UtcNow;
+                        eeCACHE.WriteStoredCache(app, list);
                         return true;
                     }
                 }
