@@ -150,7 +150,7 @@ namespace evleDor
                             int cluster = Convert.ToInt32((memArea.address - 1) / config.clusterSize);
                             // If the insert into the cluster fails, that cluster memory is created
                             // and the insert is tried once more. When the retry fails too, the
-                            // payload is not stored and the write fails with no address.
+                            // anchor is erased and the write fails with no address.
                             if (!(await engine.InsertData(app, $"{mem}§c_{cluster}", id, index, reference, date, normalizedData)).Item1)
                             {
                                 memory.result = false;
@@ -158,7 +158,12 @@ namespace evleDor
                                 {
                                     (memory.result, _) = await engine.InsertData(app, $"{mem}§c_{cluster}", id, index, reference, date, normalizedData);
                                 }
-                                if (!memory.result) { memArea.address = 0; memory.errors = engine.GetErrors(); }
+                                if (!memory.result)
+                                {
+                                    await engine.EraseData(app, mem, memArea.address);
+                                    memArea.address = 0;
+                                    memory.errors = engine.GetErrors();
+                                }
                             }
                         }
                         await engine.CloseConnection();

@@ -207,6 +207,7 @@ public class EngineTests
         Assert.True((await app.WriteData(name, longName, "{\"n\":1}")).result);
 
         Assert.False((await app.WriteData(name, longName, "{\"n\":2}", clusterized: true)).result);
+        Assert.Equal(1, await app.MemoryCount(name, longName));
     }
 
     [Fact]
