@@ -214,10 +214,7 @@ namespace evleDor
             }
             finally
             {
-                if (held != null)
-                {
-                    ReleaseLock(app);
-                }
+                ReleaseLock(app, held);
             }
         }
 
@@ -290,10 +287,7 @@ namespace evleDor
             }
             finally
             {
-                if (held != null)
-                {
-                    ReleaseLock(app);
-                }
+                ReleaseLock(app, held);
             }
         }
 
@@ -332,10 +326,7 @@ namespace evleDor
             }
             finally
             {
-                if (held != null)
-                {
-                    ReleaseLock(app);
-                }
+                ReleaseLock(app, held);
             }
         }
 
@@ -444,14 +435,20 @@ namespace evleDor
             return null;
         }
 
-        private void ReleaseLock(string app)
+        /// <summary>
+        /// Releases what AcquireLock took. Null means that call took nothing (an outer call holds the
+        /// lock, or it could not be had), so nothing is released.
+        /// </summary>
+        private void ReleaseLock(string app, FileStream? held)
         {
+            if (held == null)
+            {
+                return;
+            }
+
             try
             {
-                if (_locks.TryGetValue(app, out FileStream ? result))
-                {
-                    result!.Unlock(0, 1);
-                }
+                held.Unlock(0, 1);
             }
             finally
             {
