@@ -1,1 +1,17 @@
-using System.Runtime.InteropServices;namespace evleDor{public enum ServerType{eeCACHE,MsSQL,MySQL,PostgreSQL,Ftp}public enum Order{ASC = 1,DESC}}
+namespace evleDor
+{
+    public enum ServerType
+    {
+        eeCACHE,
+        MsSQL,
+        MySQL,
+        PostgreSQL,
+        Ftp
+    }
+
+    public enum Order
+    {
+        ASC = 1,
+        DESC
+    }
+}
