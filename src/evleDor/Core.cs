@@ -24,13 +24,13 @@ namespace evleDor
         /// </summary>
         private ISQLEngine SetEngine(Config config)
         {
-            ISQLEngine? _engine = null;
-            if (config.type == ServerType.eeCACHE) _engine = new eeCacheEngine(config, _eeCache);
-            if (config.type == ServerType.MsSQL) _engine = new MsSQLEngine(config);
-            if (config.type == ServerType.MySQL) _engine = new MySQLEngine(config);
-            if (config.type == ServerType.PostgreSQL) _engine = new PostgreSQLEngine(config);
-            if (config.type == ServerType.Ftp) _engine = new FtpEngine(config);
-            return _engine;
+            ISQLEngine? engine = null;
+            if (config.type == ServerType.eeCACHE) engine = new eeCacheEngine(config, _eeCache);
+            if (config.type == ServerType.MsSQL) engine = new MsSQLEngine(config);
+            if (config.type == ServerType.MySQL) engine = new MySQLEngine(config);
+            if (config.type == ServerType.PostgreSQL) engine = new PostgreSQLEngine(config);
+            if (config.type == ServerType.Ftp) engine = new FtpEngine(config);
+            return engine;
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace evleDor
                 }
                 if (memory.result)
                 {
-                    memory.result = config.type == ServerType.Ftp ? true : false;
+                    memory.result = config.type == ServerType.Ftp;
                     memArea.id = id;
                     memArea.index = index;
                     memArea.reference = reference;

@@ -1180,8 +1180,7 @@ public class eeCacheEngine : ISQLEngine
                         // The explicit cast throws if the field is missing, null or not
                         // convertible to int, and then the record is left unchanged. Adding past
                         // int range wraps silently, because the code is not in a checked context.
-                        var newV = (int)tempRow[field] + value;
-                        tempRow[field] = newV;
+                        tempRow[field] = (int)tempRow[field] + value;
                         list[index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         list[index].datas[key].memoryArea.modify = DateTime.UtcNow;
                         eeCACHE.WriteStoredCache(app, list);
@@ -1227,8 +1226,7 @@ public class eeCacheEngine : ISQLEngine
                         var tempRow = JsonNode.Parse(list[index].datas[key].memoryArea.data);
                         // The decimal version gives exact sums such as 0.1 + 0.2 = 0.3. It throws
                         // on a missing or non-numeric field, and the record is left unchanged.
-                        var newV = (decimal)tempRow[field] + value;
-                        tempRow[field] = newV;
+                        tempRow[field] = (decimal)tempRow[field] + value;
                         list[index].datas[key].memoryArea.data = JsonSerializer.Serialize(tempRow);
                         list[index].datas[key].memoryArea.modify = DateTime.UtcNow;
                         eeCACHE.WriteStoredCache(app, list);
