@@ -2244,13 +2244,13 @@ namespace evleDor
                 {
                     _eeCache.cache.TryAdd(app, new List<cacheMemory>());
                 }
-                int ckindex = _eeCache.cache[app].FindIndex(c => c.mem == mem);
-                if (ckindex >= 0)
+                int memIndex = _eeCache.cache[app].FindIndex(c => c.mem == mem);
+                if (memIndex >= 0)
                 {
                     // A record already cached under the same index is overwritten, and its
                     // registration time is reset. One address has one cached entry: an entry
                     // left under its old index is dropped and the address points at the new one.
-                    var datas = _eeCache.cache[app][ckindex].datas;
+                    var datas = _eeCache.cache[app][memIndex].datas;
                     foreach (var old in datas.Where(d => d.Value.memoryArea.address == memArea.address && d.Key != memArea.index).ToList())
                     {
                         datas.TryRemove(old.Key, out _);

@@ -136,13 +136,13 @@ namespace evleDor
                     cache.TryAdd(app, new List<cacheMemory>());
                 }
 
-                var fac = cache[app].FindIndex(c => c.mem == mem);
+                var memIndex = cache[app].FindIndex(c => c.mem == mem);
 
-                if (fac < 0)
+                if (memIndex < 0)
                 {
                     cache[app].Add(new cacheMemory(mem, new ConcurrentDictionary<string, MemoryCache>()));
 
-                    fac = cache[app].FindIndex(c => c.mem == mem);
+                    memIndex = cache[app].FindIndex(c => c.mem == mem);
 
                     // A new group always starts at address 1 when the caller leaves the address at
                     // zero.
@@ -158,7 +158,7 @@ namespace evleDor
                         return false;
                     }
 
-                    if (!cache[app][fac].datas.TryAdd(memArea.index, new MemoryCache { registration = DateTime.UtcNow, memoryArea = memArea }))
+                    if (!cache[app][memIndex].datas.TryAdd(memArea.index, new MemoryCache { registration = DateTime.UtcNow, memoryArea = memArea }))
                     {
                         return false;
                     }
@@ -169,7 +169,7 @@ namespace evleDor
                 }
                 else
                 {
-                    if (cache[app][fac].datas.ContainsKey(memArea.index))
+                    if (cache[app][memIndex].datas.ContainsKey(memArea.index))
                     {
                         return false;
                     }
@@ -177,7 +177,7 @@ namespace evleDor
                     // The next address is one past the highest address in the group, so with
                     // addresses 1, 2 and 5 present a new record gets 6; gaps left by expiry are
                     // not reused.
-                    var lastMem = cache[app][fac].datas.OrderBy(d => d.Value.memoryArea.address).LastOrDefault().Value;
+                    var lastMem = cache[app][memIndex].datas.OrderBy(d => d.Value.memoryArea.address).LastOrDefault().Value;
 
                     if (memArea.address == 0)
                     {
@@ -196,7 +196,7 @@ namespace evleDor
                         return false;
                     }
 
-                    if (!cache[app][fac].datas.TryAdd(memArea.index, new MemoryCache { registration = DateTime.UtcNow, memoryArea = memArea }))
+                    if (!cache[app][memIndex].datas.TryAdd(memArea.index, new MemoryCache { registration = DateTime.UtcNow, memoryArea = memArea }))
                     {
                         return false;
                     }
@@ -235,7 +235,7 @@ namespace evleDor
                     {
                         foreach (var memoryCache in memCache.datas.Values)
                         {
-                            var fac = _cache[app.Key].FindIndex(c => c.mem == memCache.mem);
+                            var memIndex = _cache[app.Key].FindIndex(c => c.mem == memCache.mem);
 
                             // A record expires once its registration time plus `expiration`
                             // seconds lies before now; the default of 300 gives five minutes.
@@ -244,7 +244,7 @@ namespace evleDor
                                 // The index entry is removed only when this call actually took the
                                 // record out, so a concurrent removal does not drop the index
                                 // twice.
-                                if (_cache[app.Key][fac].datas.TryRemove(memoryCache.memoryArea.index, out MemoryCache? _))
+                                if (_cache[app.Key][memIndex].datas.TryRemove(memoryCache.memoryArea.index, out MemoryCache? _))
                                 {
                                     indexes.TryRemove($"{app.Key}:{memCache.mem}:{memoryCache.memoryArea.address}", out string? _);
                                 }
