@@ -357,7 +357,7 @@ namespace evleDor.Engines
             {
                 if (reader[field] != System.DBNull.Value)
                 {
-                    data = Convert.ToInt64((long)reader[field]);
+                    data = (long)reader[field];
                 }
             }
             catch (Exception exp)
