@@ -1297,16 +1297,16 @@ public class eeCacheEngine : ISQLEngine
         mem = mem.Trim().Replace("'", "''").Replace(" ", "_").ToLower();
         try
         {
-            var cachIndex = CheckCache(app, mem);
-            if (cachIndex >= 0)
+            var memIndex = CheckCache(app, mem);
+            if (memIndex >= 0)
             {
                 if (eeCACHE.indexes.TryGetValue(app + ":" + mem + ":" + add, out var key)
-                    && !eeCACHE.cache[app][cachIndex].datas.ContainsKey(index)
-                    && eeCACHE.cache[app][cachIndex].datas.TryRemove(key, out var record))
+                    && !eeCACHE.cache[app][memIndex].datas.ContainsKey(index)
+                    && eeCACHE.cache[app][memIndex].datas.TryRemove(key, out var record))
                 {
                     record.memoryArea.index = index;
                     record.memoryArea.modify = DateTime.UtcNow;
-                    eeCACHE.cache[app][cachIndex].datas[index] = record;
+                    eeCACHE.cache[app][memIndex].datas[index] = record;
                     eeCACHE.indexes[app + ":" + mem + ":" + add] = index;
                     eeCACHE.WriteStoredCache(app, eeCACHE.cache[app]);
                     return true;
